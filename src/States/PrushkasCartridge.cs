@@ -1,4 +1,3 @@
-using BondrewdMod.Skins;
 using EntityStates;
 using RoR2;
 using UnityEngine;

@@ -1,0 +1,11 @@
+// Stand-in for the Unity engine's rendering enums: only what the plug-in and the start reach.
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+    }
+
+    public enum IndexFormat
+    {
+    }
+}
