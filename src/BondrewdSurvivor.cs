@@ -545,8 +545,8 @@ namespace BondrewdMod
         {
             // The gameplay body keeps its existing renderers while the display model has them
             // replaced.
-            BondrewdModelLoader.AttachToPrefab(bodyPrefab, replaceRenderers: false);
-            BondrewdModelLoader.AttachToPrefab(displayPrefab, replaceRenderers: true);
+            BondrewdModelLoader.AttachToPrefab(bodyPrefab, isDisplay: false);
+            BondrewdModelLoader.AttachToPrefab(displayPrefab, isDisplay: true);
         }
 
         private static void ConfigureSkills(GameObject bodyPrefab, ContentPack contentPack)

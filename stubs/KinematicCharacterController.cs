@@ -3,5 +3,17 @@ namespace KinematicCharacterController
 {
     public partial class KinematicCharacterMotor : UnityEngine.MonoBehaviour
     {
+        private float _mustUngroundUntil = float.NegativeInfinity;
+
+        // The motor may not snap to the ground for this many seconds.
+        public void ForceUnground(float time = 0.1f)
+        {
+            _mustUngroundUntil = UnityEngine.Time.fixedTime + time;
+        }
+
+        public bool MustUnground()
+        {
+            return UnityEngine.Time.fixedTime < _mustUngroundUntil;
+        }
     }
 }

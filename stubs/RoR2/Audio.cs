@@ -3,5 +3,9 @@ namespace RoR2.Audio
 {
     public static partial class EntitySoundManager
     {
+        public static void EmitSoundServer(string soundEvent, UnityEngine.GameObject gameObject)
+        {
+            AkSoundEngine.PostEvent(soundEvent, gameObject);
+        }
     }
 }

@@ -1,7 +1,48 @@
 // Stand-in for the game (RoR2.Networking): only what the plug-in and the start reach.
+using System;
+using UnityEngine.Networking;
+
 namespace RoR2.Networking
 {
     public partial class NetworkManagerSystem
     {
+        public static event Action onStartServerGlobal;
+        public static event Action<NetworkClient> onStartClientGlobal;
+
+        // Host-facing: the match's server starts in this process with the host's own client.
+        public static NetworkClient StartHost()
+        {
+            StopHost();
+            NetworkClient host = new NetworkClient();
+            NetworkClient.allClients.Add(host);
+            NetworkServer.localClient = host;
+            ClientScene.current = host;
+            onStartServerGlobal?.Invoke();
+            onStartClientGlobal?.Invoke(host);
+            return host;
+        }
+
+        // Host-facing: another player's client joins in the same process.
+        public static NetworkClient AddClient()
+        {
+            NetworkClient client = new NetworkClient();
+            NetworkClient.allClients.Add(client);
+            ClientScene.Run(client, () => onStartClientGlobal?.Invoke(client));
+            return client;
+        }
+
+        // Host-facing: runs code as the given client's peer (the server then counts as remote).
+        public static void RunAsClient(NetworkClient client, Action action)
+        {
+            ClientScene.Run(client, action);
+        }
+
+        public static void StopHost()
+        {
+            NetworkClient.allClients.Clear();
+            NetworkServer.Handlers.Clear();
+            NetworkServer.localClient = null;
+            ClientScene.current = null;
+        }
     }
 }

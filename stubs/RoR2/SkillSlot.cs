@@ -3,5 +3,10 @@ namespace RoR2
 {
     public enum SkillSlot
     {
+        None = -1,
+        Primary,
+        Secondary,
+        Utility,
+        Special
     }
 }

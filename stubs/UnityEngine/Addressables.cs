@@ -1,7 +1,46 @@
 // Stand-in for Unity Addressables: only what the plug-in and the start reach.
+using System.Collections.Generic;
+using RoR2;
+using UnityEngine.ResourceManagement.AsyncOperations;
+using UnityEngine.ResourceManagement.ResourceLocations;
+
 namespace UnityEngine.AddressableAssets
 {
+    /// <summary>Loads the base game's assets by key; they are built by code (RoR2.BaseAssets).</summary>
     public static partial class Addressables
     {
+        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, System.Type type = null)
+        {
+            var locations = new List<IResourceLocation>();
+            if (BaseAssets.Find(key as string) != null)
+                locations.Add(new Location(key as string));
+            return new AsyncOperationHandle<IList<IResourceLocation>>(locations, true);
+        }
+
+        public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
+        {
+            T asset = BaseAssets.Find(key as string) is T found ? found : default;
+            return new AsyncOperationHandle<T>(asset, asset != null);
+        }
+
+        private sealed class Location : IResourceLocation
+        {
+            public Location(string key)
+            {
+                PrimaryKey = key;
+            }
+
+            public string PrimaryKey { get; }
+        }
+    }
+
+    public partial class AssetReferenceGameObject
+    {
+        public AssetReferenceGameObject(string guid)
+        {
+            AssetGUID = guid;
+        }
+
+        public string AssetGUID { get; }
     }
 }
