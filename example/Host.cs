@@ -7,6 +7,7 @@ using BepInEx.Bootstrap;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
+using Console = System.Console;
 
 namespace BondrewdExample
 {

@@ -1,11 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using RoR2;
+using RoR2.Networking;
+using UnityEngine;
+using UnityEngine.Networking;
+using Console = System.Console;
+using Object = UnityEngine.Object;
+
 namespace BondrewdExample
 {
-    /// <summary>The match commands: start, spawn, aim, press, wait, give, hurt, status, ...</summary>
+    /// <summary>The match: the player's body, enemies, aim, skills, time, items, damage and status.</summary>
     public partial class Host
     {
+        private readonly List<CharacterMaster> _enemies = new List<CharacterMaster>();
+        private GameObject _enemyHolder;
+
+        public Run Run { get; private set; }
+        public CharacterMaster Player { get; private set; }
+        public CharacterBody PlayerBody => Player?.GetBody();
+
         private bool ExecuteMatchCommand(string[] words)
         {
+            if (words[0] == "start")
+            {
+                StartMatch();
+                return true;
+            }
+            if (words[0] == "wait")
+            {
+                EngineLoop.Run(ParseFloat(words[1]));
+                return true;
+            }
+            if (Run == null)
+            {
+                Console.WriteLine("no match: type start");
+                return true;
+            }
+            switch (words[0])
+            {
+                case "spawn":
+                    SpawnEnemy(words[1], ParseVector(words, 2), words.Length > 5 && words[5] == "boss");
+                    return true;
+                case "aim":
+                    Vector3 point = ParseVector(words, 1);
+                    PlayerBody.inputBank.aimDirection = point - PlayerBody.inputBank.aimOrigin;
+                    return true;
+                case "press":
+                    GenericSkill skill = SkillOf(PlayerBody.gameObject, words[1]);
+                    Console.WriteLine(skill != null && skill.ExecuteIfReady()
+                        ? $"{words[1]}: {Language.GetString(skill.skillDef.skillNameToken)}"
+                        : $"{words[1]}: not ready");
+                    EngineLoop.Step();
+                    return true;
+                case "give":
+                    ItemIndex item = ItemCatalog.FindItemIndex(words[1]);
+                    if (item == ItemIndex.None)
+                        Console.WriteLine("unknown item: " + words[1]);
+                    else
+                        Player.inventory.GiveItem(item, words.Length > 2 ? int.Parse(words[2]) : 1);
+                    return true;
+                case "hurt":
+                    HurtPlayer(ParseFloat(words[1]));
+                    return true;
+                case "status":
+                    ShowStatus();
+                    return true;
+            }
             return false;
+        }
+
+        private void StartMatch()
+        {
+            if (Run != null)
+            {
+                Console.WriteLine("a match is already running");
+                return;
+            }
+            if (RoR2.Console.instance == null)
+                new GameObject("Console").AddComponent<RoR2.Console>();
+            NetworkManagerSystem.StartHost();
+            NetworkUser user = NewUser("Player", NetworkClient.allClients[0]);
+            Run = new GameObject("Run").AddComponent<Run>();
+            Player = Run.AddPlayer(user, Survivor.bodyPrefab);
+            Run.BeginStage();
+            Console.WriteLine($"Match started: {PlayerBody.GetDisplayName()} at {PlayerBody.footPosition}");
+        }
+
+        /// <summary>A connected player with the loadout chosen at character select.</summary>
+        private NetworkUser NewUser(string userName, NetworkClient client)
+        {
+            var userObject = new GameObject("NetworkUser " + userName);
+            Object.DontDestroyOnLoad(userObject);
+            userObject.AddComponent<NetworkIdentity>().clientAuthorityOwner = client.connection;
+            NetworkUser user = userObject.AddComponent<NetworkUser>();
+            user.userName = userName;
+            user.networkLoadout.SetLoadout(CurrentLoadout());
+            return user;
+        }
+
+        private Loadout CurrentLoadout()
+        {
+            var loadout = new Loadout();
+            GameObject body = Survivor.bodyPrefab;
+            BodyIndex bodyIndex = BodyCatalog.FindBodyIndex(body);
+            GenericSkill[] skills = body.GetComponents<GenericSkill>();
+            foreach (var choice in _loadout)
+                loadout.bodyLoadoutManager.SetSkillVariant(bodyIndex, Array.IndexOf(skills, SkillOf(body, choice.Key)), (uint)choice.Value);
+            loadout.bodyLoadoutManager.SetSkinIndex(bodyIndex, (uint)_skin);
+            return loadout;
+        }
+
+        private void SpawnEnemy(string enemyName, Vector3 position, bool boss)
+        {
+            var masterObject = new GameObject(enemyName + "Master");
+            masterObject.AddComponent<Inventory>();
+            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = EnemyPrefab(enemyName, boss);
+            CharacterBody body = master.SpawnBody(position, Quaternion.identity);
+            _enemies.Add(master);
+            Console.WriteLine($"{enemyName} spawned at {position}{(boss ? " (boss)" : "")}: {body.healthComponent.health:F0} hp");
+        }
+
+        /// <summary>A plain monster body: stats, health, team, motor and one hurt box.</summary>
+        private GameObject EnemyPrefab(string enemyName, bool boss)
+        {
+            if (_enemyHolder == null)
+            {
+                _enemyHolder = new GameObject("EnemyPrefabs");
+                _enemyHolder.SetActive(false);
+                Object.DontDestroyOnLoad(_enemyHolder);
+            }
+            var prefab = new GameObject(enemyName + "Body");
+            prefab.transform.SetParent(_enemyHolder.transform, false);
+            prefab.AddComponent<NetworkIdentity>();
+            CharacterBody body = prefab.AddComponent<CharacterBody>();
+            body.baseNameToken = enemyName;
+            body.baseMaxHealth = boss ? 2000f : 300f;
+            body.baseDamage = 12f;
+            body.baseMoveSpeed = 7f;
+            body.baseArmor = boss ? 20f : 0f;
+            body.isBoss = boss;
+            prefab.AddComponent<HealthComponent>();
+            prefab.AddComponent<TeamComponent>();
+            prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<InputBankTest>();
+            return prefab;
+        }
+
+        private void HurtPlayer(float amount)
+        {
+            CharacterBody attacker = _enemies.Select(m => m.GetBody()).FirstOrDefault(b => b != null);
+            CharacterBody victim = PlayerBody;
+            if (victim == null)
+            {
+                Console.WriteLine("the player has no body");
+                return;
+            }
+            var damageInfo = new DamageInfo
+            {
+                attacker = attacker?.gameObject,
+                inflictor = attacker?.gameObject,
+                damage = amount,
+                procCoefficient = 1f
+            };
+            victim.healthComponent.TakeDamage(damageInfo);
+            CharacterBody after = PlayerBody;
+            Console.WriteLine(after != null
+                ? $"{after.GetDisplayName()} took a hit of {amount:F0}: {after.healthComponent.health:F0}/{after.healthComponent.fullHealth:F0} hp"
+                : $"{victim.GetDisplayName()} died");
+        }
+
+        private void ShowStatus()
+        {
+            CharacterBody body = PlayerBody;
+            if (body == null)
+            {
+                Console.WriteLine(Player.IsDeadAndOutOfLivesServer() ? "player: dead" : "player: no body");
+                return;
+            }
+            Console.WriteLine($"player: {Describe(body)}");
+            Console.WriteLine($"  stats: damage {body.damage:F1}, attack speed {body.attackSpeed:F2}, move speed {body.moveSpeed:F2}, armor {body.armor:F0}, crit {body.crit:F0}%, regen {body.regen:F1}");
+            foreach (string slot in SlotNames)
+            {
+                GenericSkill skill = SkillOf(body.gameObject, slot);
+                if (skill?.skillDef != null)
+                    Console.WriteLine($"  {slot}: {Language.GetString(skill.skillDef.skillNameToken)} {skill.stock}/{skill.maxStock}");
+            }
+            Component controller = body.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == "BondrewdController");
+            if (controller != null)
+            {
+                Console.WriteLine($"  charge: {Read(controller, "AbyssCharge"):F1}, Blessed Form: {((bool)Read(controller, "IsOverdrive") ? $"on, {Read(controller, "OverdriveTimer"):F1}s left" : "off")}, Umbra Hands: {Read(controller, "ActiveUmbraCount")}, save cooldown: {Read(controller, "CartridgeSaveCooldown"):F1}s");
+            }
+            foreach (CharacterMaster enemy in _enemies)
+            {
+                CharacterBody enemyBody = enemy.GetBody();
+                Console.WriteLine(enemyBody != null ? $"enemy {enemy.name.Replace("Master", "")}: {Describe(enemyBody)}" : $"enemy {enemy.name.Replace("Master", "")}: dead");
+                if (enemyBody != null)
+                    Console.WriteLine($"  stats: damage {enemyBody.damage:F2}, attack speed {enemyBody.attackSpeed:F2}, move speed {enemyBody.moveSpeed:F2}");
+            }
+        }
+
+        private static string Describe(CharacterBody body)
+        {
+            HealthComponent health = body.healthComponent;
+            var counted = new List<string>();
+            for (int i = 0; BuffCatalog.GetBuffDef((BuffIndex)i) is BuffDef buff; i++)
+            {
+                if (body.GetBuffCount(buff) > 0)
+                    counted.Add($"{buff.name} x{body.GetBuffCount(buff)}");
+            }
+            string buffs = string.Join(", ", counted);
+            return $"{health.health:F0}/{health.fullHealth:F0} hp at {body.footPosition}" + (buffs.Length > 0 ? $", buffs: {buffs}" : "");
+        }
+
+        private static object Read(object target, string property)
+        {
+            return target.GetType().GetProperty(property, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(target);
+        }
+
+        private static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        private static Vector3 ParseVector(string[] words, int first)
+        {
+            return new Vector3(ParseFloat(words[first]), ParseFloat(words[first + 1]), ParseFloat(words[first + 2]));
         }
     }
 }

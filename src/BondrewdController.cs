@@ -502,7 +502,7 @@ namespace BondrewdMod
             }
 
             // Blessing voice lines
-            BondrewdNetwork.BroadcastVoice(gameObject, 0.88f, 2.0f, allowUmbraWhisper: true,
+            BondrewdNetwork.BroadcastVoice(gameObject, 0.88f, 2.0f, interrupt: true,
                 "you-are-truly-worthy-of-receiving-the-blessing.mp3",
                 "voice_aubade.mp3",
                 "simply-spectacular.mp3");
@@ -679,7 +679,7 @@ namespace BondrewdMod
                 // Railgunner explosion sound
                 EmitServerSound("Play_railgunner_shift_alt_explo", gameObject);
 
-                BondrewdNetwork.BroadcastVoice(gameObject, 0.92f, 1.5f, allowUmbraWhisper: true,
+                BondrewdNetwork.BroadcastVoice(gameObject, 0.92f, 1.5f, interrupt: true,
                     "doesn-t-sound-so-bad-does-it.mp3",
                     "voice_most_regrettable.mp3",
                     "how-about-that.mp3");
@@ -744,7 +744,7 @@ namespace BondrewdMod
             // Void Fiend pop sound
             EmitServerSound("Play_voidman_R_pop", gameObject);
 
-            BondrewdNetwork.BroadcastVoice(gameObject, 0.92f, 1.5f, allowUmbraWhisper: true,
+            BondrewdNetwork.BroadcastVoice(gameObject, 0.92f, 1.5f, interrupt: true,
                 "how-about-that.mp3",
                 "doesn-t-sound-so-bad-does-it.mp3",
                 "voice_commotion.mp3",

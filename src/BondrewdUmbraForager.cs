@@ -383,6 +383,18 @@ namespace BondrewdMod
             return true;
         }
 
+        /// <summary>
+        /// Lunar and void items are never foraged.
+        /// </summary>
+        private static bool IsRestrictedPickupItem(ItemDef item)
+        {
+            return item.tier == ItemTier.Lunar
+                || item.tier == ItemTier.VoidTier1
+                || item.tier == ItemTier.VoidTier2
+                || item.tier == ItemTier.VoidTier3
+                || item.tier == ItemTier.VoidBoss;
+        }
+
         private static bool IsAllowedTier(ItemTier tier)
         {
             return tier == ItemTier.Tier1

@@ -282,7 +282,7 @@ namespace RoR2
             float absorbed = Mathf.Min(shield, amount);
             shield -= absorbed;
             float healthBefore = health;
-            health -= amount - absorbed;
+            health = Mathf.Max(0f, health - (amount - absorbed));
             if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0 && healthBefore >= 1f)
             {
                 health = Mathf.Max(health, 1f);
@@ -892,7 +892,7 @@ namespace RoR2
 
     public static partial class TeleportHelper
     {
-        public static Vector3? FindSafeTeleportDestination(Vector3 characterFootPosition, CharacterBody characterBodyOrPrefabComponent, object rng)
+        public static Vector3? FindSafeTeleportDestination(Vector3 characterFootPosition, CharacterBody characterBodyOrPrefabComponent, Xoroshiro128Plus rng)
         {
             return new Vector3(characterFootPosition.x, 0f, characterFootPosition.z);
         }
