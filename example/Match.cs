@@ -89,6 +89,23 @@ namespace BondrewdExample
             Console.WriteLine($"Match started: {PlayerBody.GetDisplayName()} at {PlayerBody.footPosition}");
         }
 
+        /// <summary>Ends the match: the scene goes, and with it the run, its players and their masters.</summary>
+        public void EndMatch()
+        {
+            EngineLoop.UnloadScene();
+            foreach (GameObject root in EngineLoop.RootObjects())
+            {
+                if (root.GetComponent<Run>() != null || root.GetComponent<CharacterMaster>() != null || root.GetComponent<NetworkUser>() != null)
+                    Object.DestroyImmediate(root);
+            }
+            NetworkManagerSystem.StopHost();
+            Run = null;
+            Player = null;
+            _enemies.Clear();
+            _loadout.Clear();
+            _skin = 0;
+        }
+
         /// <summary>A connected player with the loadout chosen at character select.</summary>
         private NetworkUser NewUser(string userName, NetworkClient client)
         {

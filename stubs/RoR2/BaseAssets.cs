@@ -199,24 +199,14 @@ namespace RoR2
             ItemDisplayRuleSet ruleSet = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
             ruleSet.name = "idrsCaptain";
             ruleSet.namedItemRuleGroups = new[] { ("AlienHead", "Head"), ("ArmorPlate", "Chest"), ("BleedOnHit", "UpperArmR") }
-                .Select(r => new ItemDisplayRuleSet.NamedRuleGroup
+                .Select(r => new ItemDisplayRuleSet.NamedRuleGroup { name = r.Item1, displayRuleGroup = new DisplayRuleGroup { rules = new[] { new ItemDisplayRule
                 {
-                    name = r.Item1,
-                    displayRuleGroup = new DisplayRuleGroup
-                    {
-                        rules = new[]
-                        {
-                            new ItemDisplayRule
-                            {
-                                ruleType = ItemDisplayRuleType.ParentedPrefab,
-                                followerPrefab = Prefab("Display" + r.Item1),
-                                childName = r.Item2,
-                                localPos = new Vector3(0.05f, 0.2f, 0.3f),
-                                localScale = Vector3.one
-                            }
-                        }
-                    }
-                }).ToArray();
+                    ruleType = ItemDisplayRuleType.ParentedPrefab,
+                    followerPrefab = Prefab("Display" + r.Item1),
+                    childName = r.Item2,
+                    localPos = new Vector3(0.05f, 0.2f, 0.3f),
+                    localScale = Vector3.one
+                } } } }).ToArray();
             characterModel.itemDisplayRuleSet = ruleSet;
             return model;
         }
@@ -229,17 +219,20 @@ namespace RoR2
             master.AddComponent<Inventory>();
             master.AddComponent<MinionOwnership>();
             master.AddComponent<BaseAI>();
-            foreach (var (driverName, slot) in new[] { ("FireAtEnemy", SkillSlot.Primary), ("ChaseEnemy", SkillSlot.None), ("ReturnToLeader", SkillSlot.None) })
+            const AISkillDriver.TargetType enemy = AISkillDriver.TargetType.CurrentEnemy;
+            foreach (var (driverName, slot, target) in new[]
+            {
+                ("FireAtEnemy", SkillSlot.Primary, enemy), ("ChaseEnemy", SkillSlot.None, enemy), ("ReturnToLeader", SkillSlot.None, AISkillDriver.TargetType.CurrentLeader)
+            })
             {
                 AISkillDriver driver = master.AddComponent<AISkillDriver>();
                 driver.customName = driverName;
                 driver.skillSlot = slot;
                 driver.maxDistance = float.PositiveInfinity;
-                driver.moveTargetType = slot == SkillSlot.None && driverName != "ChaseEnemy" ? AISkillDriver.TargetType.CurrentLeader : AISkillDriver.TargetType.CurrentEnemy;
+                driver.moveTargetType = target;
                 driver.movementType = AISkillDriver.MovementType.ChaseMoveTarget;
                 driver.aimType = AISkillDriver.AimType.AtCurrentEnemy;
             }
-            SetField(master.GetComponent<BaseAI>(), "skillDrivers", master.GetComponents<AISkillDriver>());
             return master;
         }
     }

@@ -1,6 +1,5 @@
 // Stand-in for the game (RoR2): only what the plug-in and the start reach.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.ContentManagement;
@@ -115,14 +114,10 @@ namespace RoR2
 
         public struct ProjectileGhostReplacement
         {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
         }
 
         public struct MinionSkinReplacement
         {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
         }
     }
 
@@ -215,8 +210,6 @@ namespace RoR2
     public static partial class BuffCatalog
     {
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => ItemCatalog.At(ContentManager.all.buffDefs, (int)buffIndex);
-
-        public static BuffIndex FindBuffIndex(string name) => ItemCatalog.FindByName(ContentManager.all.buffDefs, name)?.buffIndex ?? BuffIndex.None;
     }
 
     public partial struct PickupIndex
@@ -284,16 +277,9 @@ namespace RoR2
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => ItemCatalog.At(ContentManager.all.bodyPrefabs, (int)bodyIndex);
     }
 
-    public static partial class MasterCatalog
-    {
-        public static GameObject FindMasterPrefab(string name) => ItemCatalog.FindByName(ContentManager.all.masterPrefabs, name);
-    }
-
     public static partial class SurvivorCatalog
     {
         public static IEnumerable<SurvivorDef> allSurvivorDefs => ContentManager.all.survivorDefs;
-
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab) => allSurvivorDefs.FirstOrDefault(s => s.bodyPrefab == bodyPrefab);
     }
 
     /// <summary>Token strings per language; a missing token reads as itself.</summary>
@@ -301,15 +287,8 @@ namespace RoR2
     {
         private static readonly Dictionary<string, Language> languages = new Dictionary<string, Language>();
         private readonly Dictionary<string, string> strings = new Dictionary<string, string>();
-        public readonly string name;
-
         public static Language currentLanguage { get; private set; }
         public static event Action onCurrentLanguageChanged;
-
-        private Language(string name)
-        {
-            this.name = name;
-        }
 
         public void SetStringByToken(string token, string localizedString) => strings[token] = localizedString;
 
@@ -320,7 +299,7 @@ namespace RoR2
         public static void SetCurrentLanguage(string languageName)
         {
             if (!languages.TryGetValue(languageName, out Language language))
-                languages[languageName] = language = new Language(languageName);
+                languages[languageName] = language = new Language();
             currentLanguage = language;
             System.Console.WriteLine($"[language] {languageName}");
             onCurrentLanguageChanged?.Invoke();
@@ -331,7 +310,7 @@ namespace RoR2
     {
         public static bool loadFinished { get; private set; }
         public static Action onLoad;
-        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus();
 
         /// <summary>The game's boot: content packs into the catalogs, the load-finished event, then English.</summary>
         public static void LoadGame()
@@ -346,14 +325,6 @@ namespace RoR2
 
     public partial class Xoroshiro128Plus
     {
-        private readonly System.Random random;
-
-        public Xoroshiro128Plus(ulong seed)
-        {
-            random = new System.Random((int)seed);
-        }
-
-        public float nextNormalizedFloat => (float)random.NextDouble();
     }
 
     public static partial class NetworkModCompatibilityHelper

@@ -21,8 +21,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public AsyncOperationStatus Status { get; }
 
-        public bool IsDone => true;
-
         public T WaitForCompletion() => Result;
     }
 }
