@@ -32,6 +32,8 @@ namespace BondrewdExample
         public void Boot()
         {
             Plugin = Chainloader.LoadPlugin(Path.Combine(_pluginDirectory, "BondrewdMod.dll"));
+            foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
+                Console.WriteLine($"[loader] patched {method.DeclaringType.Name}.{method.Name}");
             RoR2Application.LoadGame();
             Survivor = SurvivorCatalog.allSurvivorDefs.FirstOrDefault(s => s.cachedName == "Bondrewd") ?? SurvivorCatalog.allSurvivorDefs.LastOrDefault();
             ShowCharacterSelect();

@@ -145,10 +145,10 @@ namespace RoR2
             maxHealth = baseMaxHealth + levelMaxHealth * levelsGained;
             regen = baseRegen + levelRegen * levelsGained;
             damage = baseDamage + levelDamage * levelsGained;
-            armor = baseArmor;
-            moveSpeed = baseMoveSpeed;
-            attackSpeed = baseAttackSpeed;
-            crit = baseCrit;
+            armor = baseArmor + (HasBuff(RoR2Content.Buffs.ArmorBoost) ? 100f : 0f);
+            moveSpeed = baseMoveSpeed * (HasBuff(RoR2Content.Buffs.CloakSpeed) ? 1.4f : 1f);
+            attackSpeed = baseAttackSpeed * (HasBuff(RoR2Content.Buffs.TeamWarCry) ? 1.5f : 1f);
+            crit = baseCrit + (HasBuff(RoR2Content.Buffs.FullCrit) ? 100f : 0f);
             HealthComponent hc = healthComponent;
             if (hc != null && hc.alive && maxHealth > oldMaxHealth)
             {
