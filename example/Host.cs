@@ -100,7 +100,7 @@ namespace BondrewdExample
         }
 
         /// <summary>The body's skill in a slot; misc is the one the skill locator does not name.</summary>
-        internal static GenericSkill SkillOf(GameObject body, string slot)
+        public static GenericSkill SkillOf(GameObject body, string slot)
         {
             SkillLocator locator = body.GetComponent<SkillLocator>();
             GenericSkill[] named = { locator.primary, locator.secondary, locator.utility, locator.special };

@@ -231,7 +231,7 @@ namespace BondrewdExample
                     counted.Add($"{buff.name} x{body.GetBuffCount(buff)}");
             }
             string buffs = string.Join(", ", counted);
-            return $"{health.health:F0}/{health.fullHealth:F0} hp at {body.footPosition}" + (buffs.Length > 0 ? $", buffs: {buffs}" : "");
+            return $"{health.health:F0}/{health.fullHealth:F0} hp at {body.footPosition}" + (body.isStunned ? ", stunned" : "") + (buffs.Length > 0 ? $", buffs: {buffs}" : "");
         }
 
         private static object Read(object target, string property)

@@ -227,7 +227,7 @@ namespace BondrewdMod
             // Ungrounding for 0.1 s before the force is applied lets a grounded target be lifted
             // by it.
             if (forceUnground) targetBody.characterMotor.Motor?.ForceUnground(0.1f);
-            targetBody.characterMotor.ApplyForce(force, alwaysApply: true);
+            targetBody.characterMotor.ApplyForce(force * targetBody.characterMotor.mass, alwaysApply: true);
         }
 
         private static void OnServerReceivePullForce(NetworkMessage netMsg)

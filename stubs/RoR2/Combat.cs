@@ -28,6 +28,9 @@ namespace RoR2
         public float baseCrit;
         public int baseJumpCount = 1;
         public bool isBoss;
+        internal float stunnedUntil;
+
+        public bool isStunned => Time.time < stunnedUntil;
         public bool isSprinting;
 
         private float _level = 1f;
@@ -290,6 +293,11 @@ namespace RoR2
             if (victimBody != null && victimBody.characterMotor != null)
             {
                 victimBody.characterMotor.ApplyForce(damageInfo.force);
+            }
+            if ((damageInfo.damageType.damageType & DamageType.Stun1s) != 0 && victimBody != null && alive)
+            {
+                victimBody.stunnedUntil = Time.time + 1f;
+                System.Console.WriteLine($"[stun] {victimBody.GetDisplayName()} stunned for 1 s");
             }
 
             var report = new DamageReport(damageInfo, this);
@@ -872,7 +880,7 @@ namespace RoR2
             if (isGrounded)
             {
                 CharacterBody body = GetComponent<CharacterBody>();
-                Vector3 target = moveDirection * (body != null ? body.moveSpeed : 0f);
+                Vector3 target = body != null && !body.isStunned ? moveDirection * body.moveSpeed : Vector3.zero;
                 velocity = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), target, Acceleration * dt);
             }
             else
