@@ -53,23 +53,46 @@ namespace BondrewdExample
                     Console.WriteLine(skill != null && skill.ExecuteIfReady()
                         ? $"{words[1]}: {Language.GetString(skill.skillDef.skillNameToken)}"
                         : $"{words[1]}: not ready");
-                    EngineLoop.Step();
-                    return true;
+                    break;
                 case "give":
                     ItemIndex item = ItemCatalog.FindItemIndex(words[1]);
                     if (item == ItemIndex.None)
                         Console.WriteLine("unknown item: " + words[1]);
                     else
                         Player.inventory.GiveItem(item, words.Length > 2 ? int.Parse(words[2]) : 1);
-                    return true;
+                    break;
                 case "hurt":
-                    HurtPlayer(ParseFloat(words[1]));
-                    return true;
+                    HurtPlayer(ParseFloat(words[1]), words.Length > 2 && words[2] == "ally");
+                    break;
+                case "drop":
+                    ItemIndex dropped = ItemCatalog.FindItemIndex(words[1]);
+                    GenericPickupController pickup = GenericPickupController.CreatePickup(PickupCatalog.FindPickupIndex(dropped), ParseVector(words, 2));
+                    pickup.name = words[1];
+                    Console.WriteLine(dropped == ItemIndex.None ? "unknown item: " + words[1] : $"{words[1]} dropped at {pickup.transform.position}");
+                    break;
+                case "ping":
+                    Ping(words[1]);
+                    break;
+                case "ally":
+                    CharacterMaster ally = Run.AddPlayer(NewUser("Ally", NetworkManagerSystem.AddClient()), Survivor.bodyPrefab);
+                    Console.WriteLine($"Ally joined: {ally.GetBody()?.GetDisplayName()} at {ally.GetBody()?.footPosition}");
+                    break;
+                case "teleporter":
+                    TeleporterInteraction.instance.BeginCharging();
+                    break;
+                case "stage":
+                    Run.AdvanceStage();
+                    _enemies.Clear();
+                    break;
                 case "status":
                     ShowStatus();
                     return true;
+                default:
+                    return false;
             }
-            return false;
+            // The game goes on for one step, so what the command set off is seen before the next.
+            EngineLoop.Step();
+            return true;
         }
 
         private void StartMatch()
@@ -168,10 +191,28 @@ namespace BondrewdExample
             return prefab;
         }
 
-        private void HurtPlayer(float amount)
+        /// <summary>Pings an enemy by name, else a pickup by its item's name.</summary>
+        private void Ping(string targetName)
+        {
+            GameObject target = _enemies.Select(m => m.GetBodyObject()).FirstOrDefault(b => b != null && b.name.StartsWith(targetName))
+                ?? InstanceTracker.GetInstancesList<GenericPickupController>().FirstOrDefault(p => p.name == targetName)?.gameObject;
+            if (target == null)
+            {
+                Console.WriteLine("nothing to ping: " + targetName);
+                return;
+            }
+            Player.GetComponent<PingerController>().SetCurrentPing(new PingerController.PingInfo
+            {
+                active = true,
+                targetNetworkIdentity = target.GetComponent<NetworkIdentity>()
+            });
+        }
+
+        private void HurtPlayer(float amount, bool ally)
         {
             CharacterBody attacker = _enemies.Select(m => m.GetBody()).FirstOrDefault(b => b != null);
-            CharacterBody victim = PlayerBody;
+            CharacterMaster victimMaster = ally ? PlayerCharacterMasterController.instances.FirstOrDefault(p => p.master != Player)?.master : Player;
+            CharacterBody victim = victimMaster?.GetBody();
             if (victim == null)
             {
                 Console.WriteLine("the player has no body");
@@ -185,7 +226,7 @@ namespace BondrewdExample
                 procCoefficient = 1f
             };
             victim.healthComponent.TakeDamage(damageInfo);
-            CharacterBody after = PlayerBody;
+            CharacterBody after = victimMaster.GetBody();
             Console.WriteLine(after != null
                 ? $"{after.GetDisplayName()} took a hit of {amount:F0}: {after.healthComponent.health:F0}/{after.healthComponent.fullHealth:F0} hp"
                 : $"{victim.GetDisplayName()} died");
@@ -212,6 +253,10 @@ namespace BondrewdExample
             {
                 Console.WriteLine($"  charge: {Read(controller, "AbyssCharge"):F1}, Blessed Form: {((bool)Read(controller, "IsOverdrive") ? $"on, {Read(controller, "OverdriveTimer"):F1}s left" : "off")}, Umbra Hands: {Read(controller, "ActiveUmbraCount")}, save cooldown: {Read(controller, "CartridgeSaveCooldown"):F1}s");
             }
+            foreach (CharacterBody umbra in CharacterBody.readOnlyInstancesList.Where(b => b.baseNameToken == "BONDREWD_UMBRA_NAME"))
+                Console.WriteLine($"  umbra hand: {Describe(umbra)}");
+            foreach (PlayerCharacterMasterController other in PlayerCharacterMasterController.instances.Where(p => p.master != Player))
+                Console.WriteLine($"ally: {(other.master.GetBody() != null ? Describe(other.master.GetBody()) : "dead")}");
             foreach (CharacterMaster enemy in _enemies)
             {
                 CharacterBody enemyBody = enemy.GetBody();
@@ -231,7 +276,11 @@ namespace BondrewdExample
                     counted.Add($"{buff.name} x{body.GetBuffCount(buff)}");
             }
             string buffs = string.Join(", ", counted);
-            return $"{health.health:F0}/{health.fullHealth:F0} hp at {body.footPosition}" + (body.isStunned ? ", stunned" : "") + (buffs.Length > 0 ? $", buffs: {buffs}" : "");
+            Inventory inventory = body.inventory;
+            string items = inventory == null ? "" : string.Join(", ", Enumerable.Range(0, 1000).Select(i => ItemCatalog.GetItemDef((ItemIndex)i))
+                .TakeWhile(d => d != null).Where(d => inventory.GetItemCount(d.itemIndex) > 0)
+                .Select(d => $"{d.name} x{inventory.GetItemCount(d.itemIndex)}"));
+            return $"{health.health:F0}/{health.fullHealth:F0} hp at {body.footPosition}" + (body.isStunned ? ", stunned" : "") + (buffs.Length > 0 ? $", buffs: {buffs}" : "") + (items.Length > 0 ? $", items: {items}" : "");
         }
 
         private static object Read(object target, string property)
