@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using RoR2;
 using RoR2.Networking;
+using RoR2.UI;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
 using Console = System.Console;
@@ -17,6 +19,8 @@ namespace BondrewdExample
     {
         private readonly List<CharacterMaster> _enemies = new List<CharacterMaster>();
         private GameObject _enemyHolder;
+
+        private HUD _hud;
 
         public Run Run { get; private set; }
         public CharacterMaster Player { get; private set; }
@@ -108,6 +112,11 @@ namespace BondrewdExample
             NetworkUser user = NewUser("Player", NetworkClient.allClients[0]);
             Run = new GameObject("Run").AddComponent<Run>();
             Player = Run.AddPlayer(user, Survivor.bodyPrefab);
+            _hud = new GameObject("HUD").AddComponent<HUD>();
+            _hud.mainUIPanel = new GameObject("MainUIPanel", typeof(RectTransform));
+            _hud.mainUIPanel.transform.SetParent(_hud.transform, false);
+            _hud.targetMaster = Player;
+            Object.DontDestroyOnLoad(_hud.gameObject);
             Run.BeginStage();
             Console.WriteLine($"Match started: {PlayerBody.GetDisplayName()} at {PlayerBody.footPosition}");
         }
@@ -118,7 +127,7 @@ namespace BondrewdExample
             EngineLoop.UnloadScene();
             foreach (GameObject root in EngineLoop.RootObjects())
             {
-                if (root.GetComponent<Run>() != null || root.GetComponent<CharacterMaster>() != null || root.GetComponent<NetworkUser>() != null)
+                if (root.GetComponent<Run>() != null || root.GetComponent<HUD>() != null || root.GetComponent<CharacterMaster>() != null || root.GetComponent<NetworkUser>() != null)
                     Object.DestroyImmediate(root);
             }
             NetworkManagerSystem.StopHost();
@@ -253,6 +262,7 @@ namespace BondrewdExample
             {
                 Console.WriteLine($"  charge: {Read(controller, "AbyssCharge"):F1}, Blessed Form: {((bool)Read(controller, "IsOverdrive") ? $"on, {Read(controller, "OverdriveTimer"):F1}s left" : "off")}, Umbra Hands: {Read(controller, "ActiveUmbraCount")}, save cooldown: {Read(controller, "CartridgeSaveCooldown"):F1}s");
             }
+            ShowHud();
             foreach (CharacterBody umbra in CharacterBody.readOnlyInstancesList.Where(b => b.baseNameToken == "BONDREWD_UMBRA_NAME"))
                 Console.WriteLine($"  umbra hand: {Describe(umbra)}");
             foreach (PlayerCharacterMasterController other in PlayerCharacterMasterController.instances.Where(p => p.master != Player))
@@ -263,6 +273,28 @@ namespace BondrewdExample
                 Console.WriteLine(enemyBody != null ? $"enemy {enemy.name.Replace("Master", "")}: {Describe(enemyBody)}" : $"enemy {enemy.name.Replace("Master", "")}: dead");
                 if (enemyBody != null)
                     Console.WriteLine($"  stats: damage {enemyBody.damage:F2}, attack speed {enemyBody.attackSpeed:F2}, move speed {enemyBody.moveSpeed:F2}");
+            }
+        }
+
+        /// <summary>The HUD as the player sees it: each gauge's text and how full it is.</summary>
+        private void ShowHud()
+        {
+            Transform container = _hud.mainUIPanel.transform.Find("BondrewdHudContainer");
+            if (container == null || !container.gameObject.activeInHierarchy)
+            {
+                Console.WriteLine("  hud: hidden");
+                return;
+            }
+            var rect = (RectTransform)container;
+            Console.WriteLine($"  hud: scale {rect.localScale.x:F2}, position {rect.anchoredPosition}");
+            foreach (Transform row in container)
+            {
+                if (!row.gameObject.activeSelf)
+                    continue;
+                var fill = (RectTransform)row.Find("FillBack/Fill");
+                var notch = (RectTransform)row.Find("FillBack/CartridgeThresholdNotch");
+                string mark = notch != null && notch.gameObject.activeSelf ? $", save mark at {notch.anchorMin.x:F2}" : "";
+                Console.WriteLine($"    {row.GetComponentInChildren<TextMeshProUGUI>().text} (fill {fill.anchorMax.x:F2}{mark})");
             }
         }
 
