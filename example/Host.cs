@@ -37,6 +37,7 @@ namespace BondrewdExample
             RoR2Application.LoadGame();
             Survivor = SurvivorCatalog.allSurvivorDefs.FirstOrDefault(s => s.cachedName == "Bondrewd") ?? SurvivorCatalog.allSurvivorDefs.LastOrDefault();
             ShowCharacterSelect();
+            EnterLobby();
         }
 
         /// <summary>Runs one command line; false when the session ends.</summary>
@@ -59,10 +60,12 @@ namespace BondrewdExample
                     case "select":
                         _loadout[words[1]] = int.Parse(words[2]);
                         Console.WriteLine($"{words[1]}: {Language.GetString(SkillFamilyOf(Survivor.bodyPrefab, words[1])?.variants[_loadout[words[1]]].skillDef.skillNameToken)}");
+                        ShowMannequin();
                         break;
                     case "skin":
                         _skin = int.Parse(words[1]);
                         Console.WriteLine($"skin: {Language.GetString(SkinsOf(Survivor.bodyPrefab)[_skin].nameToken)}");
+                        ShowMannequin();
                         break;
                     default:
                         if (!ExecuteMatchCommand(words))

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using RoR2;
 using RoR2.Networking;
+using RoR2.SurvivorMannequins;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
@@ -21,6 +22,8 @@ namespace BondrewdExample
         private GameObject _enemyHolder;
 
         private HUD _hud;
+        private NetworkUser _lobbyUser;
+        private SurvivorMannequinSlotController _mannequin;
 
         public Run Run { get; private set; }
         public CharacterMaster Player { get; private set; }
@@ -108,8 +111,9 @@ namespace BondrewdExample
             }
             if (RoR2.Console.instance == null)
                 new GameObject("Console").AddComponent<RoR2.Console>();
-            NetworkManagerSystem.StartHost();
-            NetworkUser user = NewUser("Player", NetworkClient.allClients[0]);
+            Object.DestroyImmediate(_mannequin.gameObject);
+            NetworkUser user = _lobbyUser;
+            user.networkLoadout.SetLoadout(CurrentLoadout());
             Run = new GameObject("Run").AddComponent<Run>();
             Player = Run.AddPlayer(user, Survivor.bodyPrefab);
             _hud = new GameObject("HUD").AddComponent<HUD>();
@@ -130,12 +134,52 @@ namespace BondrewdExample
                 if (root.GetComponent<Run>() != null || root.GetComponent<HUD>() != null || root.GetComponent<CharacterMaster>() != null || root.GetComponent<NetworkUser>() != null)
                     Object.DestroyImmediate(root);
             }
-            NetworkManagerSystem.StopHost();
             Run = null;
             Player = null;
             _enemies.Clear();
             _loadout.Clear();
             _skin = 0;
+            EnterLobby();
+        }
+
+        /// <summary>Character select: the host's session, its player and the survivor's mannequin.</summary>
+        private void EnterLobby()
+        {
+            if (_mannequin != null)
+                Object.DestroyImmediate(_mannequin.gameObject);
+            NetworkManagerSystem.StartHost();
+            _lobbyUser = NewUser("Player", NetworkClient.allClients[0]);
+            _mannequin = new GameObject("SurvivorMannequinSlot").AddComponent<SurvivorMannequinSlotController>();
+            _mannequin.networkUser = _lobbyUser;
+            _mannequin.currentSurvivorDef = Survivor;
+            EngineLoop.Run(0.25f);
+        }
+
+        /// <summary>The mannequin takes the new loadout; its display reacts on its next poll.</summary>
+        private void ShowMannequin()
+        {
+            if (Run != null)
+                return;
+            _lobbyUser.networkLoadout.SetLoadout(CurrentLoadout());
+            EngineLoop.Run(0.25f);
+            ShowModel("display", _mannequin.gameObject);
+        }
+
+        /// <summary>The custom model's pose, a few bone rotations, the horns and the Blessed light.</summary>
+        private static void ShowModel(string label, GameObject root)
+        {
+            Component sync = root.GetComponentsInChildren<Component>(true).FirstOrDefault(c => c.GetType().Name == "BondrewdBoneSync");
+            if (sync == null)
+                return;
+            Transform[] bones = sync.GetComponentsInChildren<Transform>(true);
+            string Bone(string name) => $"{name} {bones.FirstOrDefault(b => b.name == name)?.localEulerAngles}";
+            GameObject horns = bones.FirstOrDefault(b => b.name.EndsWith("Horns"))?.gameObject;
+            Light light = sync.GetComponentsInChildren<Light>(true).FirstOrDefault(l => l.name == "BlessedAuraLight");
+            ModelSkinController skins = root.GetComponentInChildren<ModelSkinController>(true);
+            SkinnedMeshRenderer top = sync.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault();
+            Console.WriteLine($"  {label}: pose {((bool)Read(sync, "HasActivePose") ? Read(sync, "ActiveDisplayPose") : "none")}, {Bone("Head")}, {Bone("UpperArm.R")}, {Bone("LowerArm.R")}");
+            Console.WriteLine($"  {label}: skin {skins?.currentSkinIndex}, {top?.name} material {top?.sharedMaterial?.name} {top?.sharedMaterial?.color}, horns {(horns != null && horns.activeSelf ? "shown" : "hidden")}" +
+                (light != null ? $", Blessed light {(light.enabled ? $"on {light.intensity:F2}" : "off")}" : ""));
         }
 
         /// <summary>A connected player with the loadout chosen at character select.</summary>
@@ -263,6 +307,7 @@ namespace BondrewdExample
                 Console.WriteLine($"  charge: {Read(controller, "AbyssCharge"):F1}, Blessed Form: {((bool)Read(controller, "IsOverdrive") ? $"on, {Read(controller, "OverdriveTimer"):F1}s left" : "off")}, Umbra Hands: {Read(controller, "ActiveUmbraCount")}, save cooldown: {Read(controller, "CartridgeSaveCooldown"):F1}s");
             }
             ShowHud();
+            ShowModel("model", body.gameObject);
             foreach (CharacterBody umbra in CharacterBody.readOnlyInstancesList.Where(b => b.baseNameToken == "BONDREWD_UMBRA_NAME"))
                 Console.WriteLine($"  umbra hand: {Describe(umbra)}");
             foreach (PlayerCharacterMasterController other in PlayerCharacterMasterController.instances.Where(p => p.master != Player))
