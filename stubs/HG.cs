@@ -1,7 +1,8 @@
-// Stand-in for the game's HG utility library: only what the plug-in and the start reach.
+// Stand-in for the game's HG utility library: the plug-in only imports this namespace.
 namespace HG
 {
-    public static partial class ArrayUtils
+    // A namespace reaches the plug-in only through a type in it.
+    public static class ArrayUtils
     {
     }
 }

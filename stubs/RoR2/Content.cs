@@ -467,7 +467,6 @@ namespace RoR2
         [SerializeField]
         private NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
 
-        public Transform FindChild(string childName) => transformPairs.FirstOrDefault(p => p.name == childName).transform;
 
         internal void SetPairs(NameTransformPair[] pairs) => transformPairs = pairs;
 

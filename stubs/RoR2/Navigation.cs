@@ -1,7 +1,8 @@
-// Stand-in for the game (RoR2.Navigation): only what the plug-in and the start reach.
+// Stand-in for the game (RoR2.Navigation): the plug-in only imports this namespace.
 namespace RoR2.Navigation
 {
-    public partial class NodeGraph
+    // A namespace reaches the plug-in only through a type in it.
+    public static class NodeGraph
     {
     }
 }

@@ -31,12 +31,6 @@ namespace RoR2.Networking
             return client;
         }
 
-        // Host-facing: runs code as the given client's peer (the server then counts as remote).
-        public static void RunAsClient(NetworkClient client, Action action)
-        {
-            ClientScene.Run(client, action);
-        }
-
         public static void StopHost()
         {
             NetworkClient.allClients.Clear();

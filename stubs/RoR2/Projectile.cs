@@ -1,7 +1,8 @@
-// Stand-in for the game (RoR2.Projectile): only what the plug-in and the start reach.
+// Stand-in for the game (RoR2.Projectile): the plug-in only imports this namespace.
 namespace RoR2.Projectile
 {
-    public partial class ProjectileController : UnityEngine.MonoBehaviour
+    // A namespace reaches the plug-in only through a type in it.
+    public static class ProjectileController
     {
     }
 }

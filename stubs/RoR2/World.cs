@@ -158,15 +158,6 @@ namespace RoR2
 
         public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => GiveItem(itemIndex, count);
 
-        public void RemoveItem(ItemIndex itemIndex, int count = 1)
-        {
-            int had = GetItemCount(itemIndex);
-            if (had == 0 || count <= 0)
-                return;
-            itemStacks[itemIndex] = Math.Max(0, had - count);
-            onInventoryChanged?.Invoke();
-        }
-
         public void CopyItemsFrom(Inventory other)
         {
             itemStacks = new Dictionary<ItemIndex, int>(other.itemStacks);
@@ -364,7 +355,6 @@ namespace RoR2
             }
         }
 
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s != null && s.skillName == skillName);
 
         public GenericSkill FindSkillByDef(SkillDef skillDef) => allSkills.FirstOrDefault(s => s != null && s.skillDef == skillDef);
 

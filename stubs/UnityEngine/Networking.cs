@@ -287,7 +287,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public NetworkHash128 assetId => m_AssetId;
 
         // The client owning this object (a player's body), or null for objects the server owns.
         public NetworkConnection clientAuthorityOwner { get; set; }

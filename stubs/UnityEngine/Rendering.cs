@@ -140,7 +140,6 @@ namespace UnityEngine
             _positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public partial class TrailRenderer : Renderer
