@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using BondrewdExample;
 using Xunit;
 
@@ -40,6 +42,32 @@ namespace BondrewdTests
         {
             Host.EndMatch();
             return Run(commands);
+        }
+
+        /// <summary>The skill pressed the given number of times, half a second apart.</summary>
+        public static string[] Hits(int count, string skill = "primary")
+        {
+            return Enumerable.Range(0, count).SelectMany(_ => new[] { "press " + skill, "wait 0.5" }).ToArray();
+        }
+
+        /// <summary>Runs the start in its own process, in a new working folder holding the given config file.</summary>
+        public static string StartWithConfig(string config, params string[] commands)
+        {
+            string dir = Directory.CreateTempSubdirectory("bondrewd").FullName;
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.bribedex_.bondrewd.cfg"), config);
+            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll"))
+            {
+                WorkingDirectory = dir,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            using Process process = Process.Start(info);
+            process.StandardInput.Write(string.Join("\n", commands.Append("quit")) + "\n");
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
         }
 
         /// <summary>Runs more commands on the current match.</summary>

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -10,25 +9,15 @@ namespace BondrewdTests
     {
         private readonly Game _game = Game.Instance;
 
-        private static string[] Hits(int count) => Enumerable.Range(0, count).SelectMany(_ => new[] { "press primary", "wait 0.5" }).ToArray();
-
-        private static string StartWithConfig(string config, params string[] commands)
-        {
-            string dir = Directory.CreateTempSubdirectory("bondrewd").FullName;
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.bribedex_.bondrewd.cfg"), config);
-            return MatchTests.StartProcess(dir, commands);
-        }
-
         [Fact]
         public void HudShowsChargeWithSaveMarkThenBlessedFormAndHands()
         {
-            _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Hits(25)).ToArray());
+            _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Game.Hits(25)).ToArray());
             string charge = _game.Run("press special", "wait 1", "status");
             Assert.Contains("  hud: scale 1.00, position (0.00, 150.00)", charge);
             Assert.Contains("    ABYSSAL CHARGE: 89%  [CARTRIDGE SAVE READY] (fill 0.89, save mark at 0.75)", charge);
             Assert.Contains("    ZOAHOLIC UMBRA HAND: 100% HP (fill 1.00)", charge);
-            string blessed = _game.Run(Hits(4).Append("status").ToArray());
+            string blessed = _game.Run(Game.Hits(4).Append("status").ToArray());
             Assert.Contains("    BLESSED FORM: ", blessed);
             Assert.DoesNotContain("save mark", blessed);
         }
@@ -36,9 +25,9 @@ namespace BondrewdTests
         [Fact]
         public void HudConfigHidesScalesAndMovesTheGauges()
         {
-            string moved = StartWithConfig("[HUD & Audio]\nHudScale = 1.5\nHudVerticalOffset = 500\n", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "press primary", "wait 0.5", "status");
+            string moved = Game.StartWithConfig("[HUD & Audio]\nHudScale = 1.5\nHudVerticalOffset = 500\n", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "press primary", "wait 0.5", "status");
             Assert.Contains("  hud: scale 1.50, position (0.00, 550.00)", moved);
-            string hidden = StartWithConfig("[HUD & Audio]\nShowHudBars = false\n", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "press primary", "wait 0.5", "status");
+            string hidden = Game.StartWithConfig("[HUD & Audio]\nShowHudBars = false\n", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "press primary", "wait 0.5", "status");
             Assert.Contains("  hud: hidden", hidden);
         }
 
@@ -51,13 +40,13 @@ namespace BondrewdTests
             Assert.Contains("[sound] Bondrewd_VO_Gain = ", cast);
             string tp = _game.Run("wait 9", "teleporter", "wait 0.5");
             Assert.Matches(@"\[sound\] Play_Bondrewd_VO_voice_(aubade|show_it_to_me)", tp);
-            Assert.Matches("Play_Bondrewd_VO_(you_are_truly_worthy_of_receiving_the_blessing|voice_aubade|simply_spectacular)", _game.Run(Hits(32)));
+            Assert.Matches("Play_Bondrewd_VO_(you_are_truly_worthy_of_receiving_the_blessing|voice_aubade|simply_spectacular)", _game.Run(Game.Hits(32)));
         }
 
         [Fact]
         public void VoiceVolumeScaleZeroPostsNoVoice()
         {
-            string silent = StartWithConfig("[HUD & Audio]\nVoiceVolumeScale = 0\n", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "press primary", "wait 1", "teleporter", "wait 1");
+            string silent = Game.StartWithConfig("[HUD & Audio]\nVoiceVolumeScale = 0\n", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "press primary", "wait 1", "teleporter", "wait 1");
             Assert.Contains("[sound] Play_railgunner_m2_alt_fire", silent);
             Assert.DoesNotContain("Play_Bondrewd_VO_", silent);
         }

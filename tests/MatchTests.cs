@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -11,29 +8,25 @@ namespace BondrewdTests
     {
         private readonly Game _game = Game.Instance;
 
-        private static string[] Hits(string skill, int count)
-        {
-            return Enumerable.Range(0, count).SelectMany(_ => new[] { "press " + skill, "wait 0.5" }).ToArray();
-        }
 
         [Fact]
         public void SparagmosPiercesIgnoresArmorAndUnravelRaisesDamageTaken()
         {
             _game.Play("start", "spawn Lemurian 0 0 10", "spawn Golem 0 0 16 boss", "aim 0 1 10");
-            string first = _game.Run(Hits("primary", 1).Append("status").ToArray());
+            string first = _game.Run(Game.Hits(1).Append("status").ToArray());
             // 220% of 13 damage on both, the boss's 20 armor ignored.
             Assert.Contains("enemy Lemurian: 271/300 hp", first);
             Assert.Contains("enemy Golem: 1971/2000 hp", first);
             Assert.Contains("buffs: bdBondrewdUnraveled x1", first);
             // The second beam lands on one Unravel stack: 28.6 * 1.02.
-            Assert.Contains("enemy Golem: 1942/2000 hp", _game.Run(Hits("primary", 1).Append("status").ToArray()));
+            Assert.Contains("enemy Golem: 1942/2000 hp", _game.Run(Game.Hits(1).Append("status").ToArray()));
         }
 
         [Fact]
         public void ShakerNeedlesCurseSpeedAndDamagePerStack()
         {
             string status = _game.Play(new[] { "select primary 1", "start", "spawn Lemurian 0 0 10", "aim 0 1 10" }
-                .Concat(Hits("primary", 3)).Append("status").ToArray());
+                .Concat(Game.Hits(3)).Append("status").ToArray());
             Assert.Contains("buffs: bdBondrewdShakerNeedle x3", status);
             Assert.Contains("stats: damage 11.28, attack speed 0.91, move speed 6.37", status);
         }
@@ -42,7 +35,7 @@ namespace BondrewdTests
         public void FullChargeStartsBlessedFormThenRevertsWhenItEnds()
         {
             _game.Play("start", "spawn Golem 0 0 10 boss", "aim 0 1 10");
-            string blessed = _game.Run(Hits("primary", 32).Append("status").ToArray());
+            string blessed = _game.Run(Game.Hits(32).Append("status").ToArray());
             Assert.Contains("Overdrive active!", blessed);
             Assert.Contains("bdBondrewdBlessedForm x1", blessed);
             Assert.Contains("armor 70", blessed);
@@ -60,32 +53,11 @@ namespace BondrewdTests
         [Fact]
         public void ConfigFileValuesAreClampedAndReachGameplay()
         {
-            string dir = Directory.CreateTempSubdirectory("bondrewd").FullName;
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.bribedex_.bondrewd.cfg"),
-                "[Gameplay]\nAbyssalChargeGainMultiplier = 10\nBlessedFormDuration = 100\n");
-            string output = StartProcess(dir, new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }
-                .Concat(Hits("primary", 1)).Append("status").Concat(Hits("primary", 11)).Append("status").ToArray());
+            string output = Game.StartWithConfig("[Gameplay]\nAbyssalChargeGainMultiplier = 10\nBlessedFormDuration = 100\n", new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }
+                .Concat(Game.Hits(1)).Append("status").Concat(Game.Hits(11)).Append("status").ToArray());
             // Each hit gives the capped 9 charge; Blessed Form lasts the 30 s maximum.
             Assert.Contains("charge: 9.0, Blessed Form: off", output);
             Assert.Contains("Blessed Form: on, 29.5s left", output);
-        }
-
-        /// <summary>Runs the start in its own process, in the given working folder.</summary>
-        internal static string StartProcess(string workingDirectory, string[] commands)
-        {
-            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll"))
-            {
-                WorkingDirectory = workingDirectory,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            using Process process = Process.Start(info);
-            process.StandardInput.Write(string.Join("\n", commands.Append("quit")) + "\n");
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
         }
     }
 }

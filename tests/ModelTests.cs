@@ -17,7 +17,7 @@ namespace BondrewdTests
             Assert.Contains("model: pose Sparagmos", posing);
             Assert.DoesNotContain("Head (0.00, 0.00, 0.00)", posing.Replace("-0.00", "0.00"));
             Assert.Contains("model: pose none", _game.Run("wait 2", "status"));
-            string blessed = _game.Run(Enumerable.Range(0, 32).SelectMany(_ => new[] { "press primary", "wait 0.5" }).Append("status").ToArray());
+            string blessed = _game.Run(Game.Hits(32).Append("status").ToArray());
             Assert.Contains("horns shown, Blessed light on", blessed);
         }
 

@@ -12,8 +12,6 @@ namespace BondrewdTests
 
         private static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
 
-        private static string[] Repeat(int count, params string[] commands) => Enumerable.Repeat(commands, count).SelectMany(c => c).ToArray();
-
         [Fact]
         public void GangwayRicochetsTenBeamsAndFourteenInBlessedForm()
         {

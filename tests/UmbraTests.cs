@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -9,12 +8,10 @@ namespace BondrewdTests
     {
         private readonly Game _game = Game.Instance;
 
-        private static string[] Hits(int count) => Enumerable.Range(0, count).SelectMany(_ => new[] { "press primary", "wait 0.5" }).ToArray();
-
         [Fact]
         public void LethalHitTransfersToAnUmbraHandBeforeACartridgeSave()
         {
-            _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Hits(25)).ToArray());
+            _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Game.Hits(25)).ToArray());
             string transfer = _game.Run("press special", "wait 1", "hurt 500", "status");
             Assert.Contains("Consciousness transferred to an Umbrae!", transfer);
             Assert.Contains("player: 72/120 hp", transfer);
@@ -29,12 +26,12 @@ namespace BondrewdTests
         [Fact]
         public void LethalHitKillsBelowTheSaveThresholdOrDuringItsCooldown()
         {
-            string low = _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Hits(23)).Concat(new[] { "status", "hurt 500", "status" }).ToArray());
+            string low = _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Game.Hits(23)).Concat(new[] { "status", "hurt 500", "status" }).ToArray());
             Assert.Contains("charge: 73.6", low);
             Assert.Contains("Bondrewd died", low);
             Assert.Contains("player: dead", low);
-            string cooldown = _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Hits(25)).Concat(new[] { "hurt 500", "wait 4" })
-                .Concat(Hits(25)).Concat(new[] { "hurt 500" }).ToArray());
+            string cooldown = _game.Play(new[] { "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Game.Hits(25)).Concat(new[] { "hurt 500", "wait 4" })
+                .Concat(Game.Hits(25)).Concat(new[] { "hurt 500" }).ToArray());
             Assert.Contains("Lethal Curse absorbed!", cooldown);
             Assert.Contains("Bondrewd died", cooldown);
         }
@@ -42,13 +39,10 @@ namespace BondrewdTests
         [Fact]
         public void ContagionConvertsKillsAndOverflowRaisesChargeGain()
         {
-            string dir = Directory.CreateTempSubdirectory("bondrewd").FullName;
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.bribedex_.bondrewd.cfg"), "[Gameplay]\nContagionProcChance = 1\n");
-            string contagion = MatchTests.StartProcess(dir, new[] { "start", "spawn Lemurian 0 0 10", "aim 0 1 10" }.Concat(Hits(12)).Append("status").ToArray());
+            string contagion = Game.StartWithConfig("[Gameplay]\nContagionProcChance = 1\n", new[] { "start", "spawn Lemurian 0 0 10", "aim 0 1 10" }.Concat(Game.Hits(12)).Append("status").ToArray());
             Assert.Contains("enemy Lemurian: dead", contagion);
             Assert.Contains("  umbra hand: ", contagion);
-            string overflow = _game.Play(new[] { "select misc 1", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Hits(3)).Append("status").ToArray());
+            string overflow = _game.Play(new[] { "select misc 1", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Game.Hits(3)).Append("status").ToArray());
             Assert.Contains("charge: 13.0", overflow);
         }
 
@@ -70,10 +64,7 @@ namespace BondrewdTests
         [Fact]
         public void PersistentUmbraHandsDoNotDecay()
         {
-            string dir = Directory.CreateTempSubdirectory("bondrewd").FullName;
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.bribedex_.bondrewd.cfg"), "[Gameplay]\nPersistentUmbraHands = true\n");
-            string output = MatchTests.StartProcess(dir, new[] { "start", "press special", "wait 10", "status" });
+            string output = Game.StartWithConfig("[Gameplay]\nPersistentUmbraHands = true\n", "start", "press special", "wait 10", "status");
             Assert.Contains("Umbra Hand deployed (1/5, persistent)", output);
             Assert.Contains("umbra hand: 350/350 hp", output);
         }
