@@ -43,6 +43,8 @@ namespace BondrewdTests
             Assert.Contains("Survivor: Bondrewd, Lord of Dawn", shown);
             Assert.Contains("  special: Zoaholic | Prushka's Cartridge", shown);
             _game.Run("lang en");
+            // The game raising its load-finished event again adds no second entry.
+            RoR2.RoR2Application.onLoad();
             Assert.Single(RoR2.NetworkModCompatibilityHelper.networkModList, "com.bribedex_.bondrewd;0.1.2");
         }
     }
