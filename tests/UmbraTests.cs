@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BondrewdTests
@@ -39,9 +40,12 @@ namespace BondrewdTests
         [Fact]
         public void ContagionConvertsKillsAndOverflowRaisesChargeGain()
         {
-            string contagion = Game.StartWithConfig("[Gameplay]\nContagionProcChance = 1\n", new[] { "start", "spawn Lemurian 0 0 10", "aim 0 1 10" }.Concat(Game.Hits(12)).Append("status").ToArray());
-            Assert.Contains("enemy Lemurian: dead", contagion);
-            Assert.Contains("  umbra hand: ", contagion);
+            string[] line = Enumerable.Range(10, 6).Select(z => $"spawn Lemurian 0 0 {z}").ToArray();
+            string contagion = Game.StartWithConfig("[Gameplay]\nContagionProcChance = 1\n", new[] { "start" }.Concat(line).Append("aim 0 1 10")
+                .Concat(Game.Hits(12)).Append("status").ToArray());
+            // Six kills are claimed; past the cap of five the oldest converted hand goes. They share Blessed Form.
+            Assert.Equal(6, Regex.Matches(contagion, "Lemurian claimed as an Umbra Hand!").Count);
+            Assert.Equal(5, Regex.Matches(contagion, "  umbra hand: .*bdBondrewdBlessedForm x1").Count);
             string overflow = _game.Play(new[] { "select misc 1", "start", "spawn Golem 0 0 10 boss", "aim 0 1 10" }.Concat(Game.Hits(3)).Append("status").ToArray());
             Assert.Contains("charge: 13.0", overflow);
         }
