@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
 using RoR2.Skills;
@@ -26,12 +25,11 @@ namespace BondrewdExample
             _pluginDirectory = pluginDirectory;
         }
 
-        public BaseUnityPlugin Plugin { get; private set; }
         public SurvivorDef Survivor { get; private set; }
 
         public void Boot()
         {
-            Plugin = Chainloader.LoadPlugin(Path.Combine(_pluginDirectory, "BondrewdMod.dll"));
+            Chainloader.LoadPlugin(Path.Combine(_pluginDirectory, "BondrewdMod.dll"));
             foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
                 Console.WriteLine($"[loader] patched {method.DeclaringType.Name}.{method.Name}");
             RoR2Application.LoadGame();
