@@ -73,9 +73,14 @@ namespace BondrewdExample
                     break;
                 case "drop":
                     ItemIndex dropped = ItemCatalog.FindItemIndex(words[1]);
+                    if (dropped == ItemIndex.None)
+                    {
+                        Console.WriteLine("unknown item: " + words[1]);
+                        break;
+                    }
                     GenericPickupController pickup = GenericPickupController.CreatePickup(PickupCatalog.FindPickupIndex(dropped), ParseVector(words, 2));
                     pickup.name = words[1];
-                    Console.WriteLine(dropped == ItemIndex.None ? "unknown item: " + words[1] : $"{words[1]} dropped at {pickup.transform.position}");
+                    Console.WriteLine($"{words[1]} dropped at {pickup.transform.position}");
                     break;
                 case "ping":
                     Ping(words[1]);
@@ -241,6 +246,11 @@ namespace BondrewdExample
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<CharacterMotor>();
             prefab.AddComponent<InputBankTest>();
+            var hurtBox = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+            hurtBox.transform.SetParent(prefab.transform, false);
+            hurtBox.transform.localPosition = Vector3.up;
+            hurtBox.AddComponent<SphereCollider>().radius = 1f;
+            hurtBox.AddComponent<HurtBox>();
             return prefab;
         }
 

@@ -543,8 +543,8 @@ namespace BondrewdMod
 
         private static void TryApplyCustomModel(GameObject bodyPrefab, GameObject displayPrefab)
         {
-            // The gameplay body keeps its existing renderers while the display model has them
-            // replaced.
+            // Both prefabs have their renderers replaced; the body also gets anchor remapping and
+            // rule calibration, the display its preview lights.
             BondrewdModelLoader.AttachToPrefab(bodyPrefab, isDisplay: false);
             BondrewdModelLoader.AttachToPrefab(displayPrefab, isDisplay: true);
         }

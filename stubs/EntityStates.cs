@@ -108,14 +108,22 @@ namespace EntityStates
         Death
     }
 
+    [Serializable]
     public partial class SerializableEntityStateType
     {
+        [SerializeField]
+        private string _typeName;
+
         public SerializableEntityStateType(Type stateType)
         {
             this.stateType = stateType;
         }
 
-        public Type stateType { get; set; }
+        public Type stateType
+        {
+            get => _typeName != null ? Type.GetType(_typeName) : null;
+            set => _typeName = value?.AssemblyQualifiedName;
+        }
 
         internal EntityState Instantiate() => stateType != null ? (EntityState)Activator.CreateInstance(stateType) : null;
     }

@@ -35,8 +35,8 @@ namespace BondrewdTests
         public void VoiceLinesPlayByClipNameWithCooldownsOverTheNetwork()
         {
             string cast = _game.Play("start", "spawn Golem 0 0 10 boss", "aim 0 1 10", "wait 10", "press primary", "wait 0.5", "press primary", "wait 0.5");
-            // The second cast comes inside the line's cooldown.
-            Assert.Single(Regex.Matches(cast, Regex.Escape("[sound] Play_Bondrewd_VO_voice_sparagmos")));
+            // One of Sparagmos's two lines; the second cast comes inside the line's cooldown.
+            Assert.Single(Regex.Matches(cast, @"\[sound\] Play_Bondrewd_VO_voice_(sparagmos|light_essential)"));
             Assert.Contains("[sound] Bondrewd_VO_Gain = ", cast);
             string tp = _game.Run("wait 9", "teleporter", "wait 0.5");
             Assert.Matches(@"\[sound\] Play_Bondrewd_VO_voice_(aubade|show_it_to_me)", tp);

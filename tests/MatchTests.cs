@@ -39,7 +39,8 @@ namespace BondrewdTests
             Assert.Contains("Overdrive active!", blessed);
             Assert.Contains("bdBondrewdBlessedForm x1", blessed);
             Assert.Contains("armor 70", blessed);
-            Assert.Contains("attack speed 1.50", blessed);
+            // TeamWarCry doubles attack speed and adds half to move speed, beside CloakSpeed's 40%.
+            Assert.Contains("attack speed 2.00, move speed 13.30", blessed);
             Assert.Contains("primary: Sparagmos — Unbound 1/1", blessed);
             Assert.Contains("utility: Far Caress — Chain Surge 4/4", blessed);
             // Unravel stops at its cap of 10 stacks.

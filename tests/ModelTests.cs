@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BondrewdTests
@@ -19,6 +21,15 @@ namespace BondrewdTests
             Assert.Contains("model: pose none", _game.Run("wait 2", "status"));
             string blessed = _game.Run(Game.Hits(32).Append("status").ToArray());
             Assert.Contains("horns shown, Blessed light on", blessed);
+        }
+
+        [Fact]
+        public void EachCloneKeepsItsOwnBonesSoTheMuzzleStaysAtThePlayersHand()
+        {
+            string shot = _game.Play("start", "aim 20 1 0", "press special", "wait 3", "spawn Beetle 0 0 12", "aim 0 1 12", "press primary", "wait 0.5");
+            // With an Umbra Hand beside him, the flash still starts from the player's own hand, near x = 0.
+            var muzzle = Regex.Match(shot, @"MuzzleflashBondrewdSparagmos at \((-?[\d.]+),");
+            Assert.InRange(float.Parse(muzzle.Groups[1].Value, CultureInfo.InvariantCulture), -0.6f, 0.6f);
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace BondrewdTests
         {
             string dash = _game.Play("select utility 1", "select special 1", "start", "spawn Lemurian 0 0 3", "aim 0 1 10", "press utility", "wait 0.3", "status");
             Assert.Contains("buffs: ArmorBoost x1, CloakSpeed x1", dash);
+            Assert.Contains("armor 210", dash);
             Assert.Contains("charge: 15.0", dash);
             Assert.DoesNotContain("player: 120/120 hp at (0.00, 0.00, 0.00)", dash);
             string blast = _game.Run("wait 5", "press special", "wait 0.5", "aim 0 1 30", "press utility", "wait 0.3");

@@ -86,6 +86,8 @@ namespace BondrewdTests
             Assert.Contains("enemy Golem: 1", ping);
             string fetch = _game.Run("drop Clover 12 0 -20", "ping Clover", "wait 8", "status");
             Assert.Contains("[pickup] Bondrewd picked up Clover", fetch);
+            // An unknown item drops nothing that a ping could find.
+            Assert.Contains("nothing to ping: Nothing", _game.Run("drop Nothing 1 0 1", "ping Nothing"));
         }
 
         [Fact]

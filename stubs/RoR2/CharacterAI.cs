@@ -33,7 +33,6 @@ namespace RoR2.CharacterAI
         public class NavigationAgent
         {
             public bool enabled = true;
-            public Vector3? goalPosition;
             public Output output;
 
             public struct Output
@@ -65,7 +64,6 @@ namespace RoR2.CharacterAI
 
         public void SetGoalPosition(Vector3 position)
         {
-            broadNavigationAgent.goalPosition = position;
             broadNavigationAgent.output.targetReachable = position.y <= ReachableHeight;
         }
 

@@ -83,14 +83,6 @@ namespace RoR2
         {
             buffCounts = new Dictionary<BuffIndex, int>();
             timedBuffs = new List<(BuffIndex, float)>();
-            if (GetComponentInChildren<HurtBox>(true) == null)
-            {
-                var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-                box.transform.SetParent(transform, false);
-                box.transform.localPosition = Vector3.up;
-                box.AddComponent<SphereCollider>().radius = 1f;
-                box.AddComponent<HurtBox>();
-            }
             RecalculateStats();
             if (healthComponent != null)
             {
@@ -148,9 +140,9 @@ namespace RoR2
             maxHealth = baseMaxHealth + levelMaxHealth * levelsGained;
             regen = baseRegen + levelRegen * levelsGained;
             damage = baseDamage + levelDamage * levelsGained;
-            armor = baseArmor + (HasBuff(RoR2Content.Buffs.ArmorBoost) ? 100f : 0f);
-            moveSpeed = baseMoveSpeed * (HasBuff(RoR2Content.Buffs.CloakSpeed) ? 1.4f : 1f);
-            attackSpeed = baseAttackSpeed * (HasBuff(RoR2Content.Buffs.TeamWarCry) ? 1.5f : 1f);
+            armor = baseArmor + (HasBuff(RoR2Content.Buffs.ArmorBoost) ? 200f : 0f);
+            moveSpeed = baseMoveSpeed * (1f + (HasBuff(RoR2Content.Buffs.CloakSpeed) ? 0.4f : 0f) + (HasBuff(RoR2Content.Buffs.TeamWarCry) ? 0.5f : 0f));
+            attackSpeed = baseAttackSpeed * (HasBuff(RoR2Content.Buffs.TeamWarCry) ? 2f : 1f);
             crit = baseCrit + (HasBuff(RoR2Content.Buffs.FullCrit) ? 100f : 0f);
             HealthComponent hc = healthComponent;
             if (hc != null && hc.alive && maxHealth > oldMaxHealth)

@@ -227,7 +227,6 @@ namespace RoR2
     public partial class PickupDef
     {
         public PickupIndex pickupIndex;
-        public string internalName;
         public ItemIndex itemIndex = ItemIndex.None;
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
         public ArtifactIndex artifactIndex = ArtifactIndex.None;
@@ -255,7 +254,6 @@ namespace RoR2
                 pickupDefs.Add(new PickupDef
                 {
                     pickupIndex = new PickupIndex(pickupDefs.Count),
-                    internalName = "ItemIndex." + item.name,
                     itemIndex = item.itemIndex,
                     itemTier = item.tier,
                     isLunar = item.tier == ItemTier.Lunar
@@ -521,12 +519,10 @@ namespace RoR2
         public partial class Node
         {
             public readonly string name;
-            public readonly bool isFolder;
 
             public Node(string name, bool isFolder, Node parent = null)
             {
                 this.name = name;
-                this.isFolder = isFolder;
             }
         }
     }

@@ -622,12 +622,9 @@ namespace RoR2
     /// <summary>A player's ping; the plug-in patches SetCurrentPing.</summary>
     public partial class PingerController : NetworkBehaviour
     {
-        public PingInfo currentPing;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetCurrentPing(PingInfo newPingInfo)
         {
-            currentPing = newPingInfo;
             GameObject target = newPingInfo.targetGameObject;
             System.Console.WriteLine(newPingInfo.active ? $"[ping] {(target != null ? target.name : "nothing")}" : "[ping] cleared");
         }

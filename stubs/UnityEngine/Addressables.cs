@@ -13,24 +13,18 @@ namespace UnityEngine.AddressableAssets
         {
             var locations = new List<IResourceLocation>();
             if (BaseAssets.Find(key as string) != null)
-                locations.Add(new Location(key as string));
-            return new AsyncOperationHandle<IList<IResourceLocation>>(locations, true);
+                locations.Add(new Location());
+            return new AsyncOperationHandle<IList<IResourceLocation>>(locations);
         }
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
             T asset = BaseAssets.Find(key as string) is T found ? found : default;
-            return new AsyncOperationHandle<T>(asset, asset != null);
+            return new AsyncOperationHandle<T>(asset);
         }
 
         private sealed class Location : IResourceLocation
         {
-            public Location(string key)
-            {
-                PrimaryKey = key;
-            }
-
-            public string PrimaryKey { get; }
         }
     }
 

@@ -117,7 +117,6 @@ namespace UnityEngine.Networking
 
     public partial class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
 
@@ -137,7 +136,7 @@ namespace UnityEngine.Networking
             }
             NetworkWriter writer = new NetworkWriter();
             msg.Serialize(writer);
-            NetworkMessage netMsg = new NetworkMessage { msgType = msgType, conn = conn, reader = new NetworkReader(writer.ToArray()) };
+            NetworkMessage netMsg = new NetworkMessage { conn = conn, reader = new NetworkReader(writer.ToArray()) };
             ClientScene.Run(peer, () => handler(netMsg));
         }
     }

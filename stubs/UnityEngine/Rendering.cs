@@ -239,7 +239,6 @@ namespace UnityEngine
         public readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        public readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -253,7 +252,6 @@ namespace UnityEngine
             colors = new Dictionary<string, Color>(source.colors);
             floats = new Dictionary<string, float>(source.floats);
             textures = new Dictionary<string, Texture>(source.textures);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         public Shader shader { get; set; }
@@ -272,7 +270,9 @@ namespace UnityEngine
 
         public void SetTexture(string property, Texture value) => textures[property] = value;
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void EnableKeyword(string keyword)
+        {
+        }
 
         public bool HasProperty(string property)
         {
