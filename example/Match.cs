@@ -20,6 +20,7 @@ namespace BondrewdExample
     {
         private readonly List<CharacterMaster> _enemies = new List<CharacterMaster>();
         private GameObject _enemyHolder;
+        private NetworkClient _allyClient;
 
         private HUD _hud;
         private NetworkUser _lobbyUser;
@@ -28,6 +29,7 @@ namespace BondrewdExample
         public Run Run { get; private set; }
         public CharacterMaster Player { get; private set; }
         public CharacterBody PlayerBody => Player?.GetBody();
+        public CharacterMaster Ally => PlayerCharacterMasterController.instances.FirstOrDefault(p => p.master != Player)?.master;
 
         private bool ExecuteMatchCommand(string[] words)
         {
@@ -53,13 +55,20 @@ namespace BondrewdExample
                     return true;
                 case "aim":
                     Vector3 point = ParseVector(words, 1);
-                    PlayerBody.inputBank.aimDirection = point - PlayerBody.inputBank.aimOrigin;
+                    CharacterBody aimer = words.Length > 4 && words[4] == "ally" ? Ally?.GetBody() : PlayerBody;
+                    if (aimer == null)
+                        Console.WriteLine("no body to aim");
+                    else
+                        aimer.inputBank.aimDirection = point - aimer.inputBank.aimOrigin;
                     return true;
                 case "press":
-                    GenericSkill skill = SkillOf(PlayerBody.gameObject, words[1]);
-                    Console.WriteLine(skill != null && skill.ExecuteIfReady()
-                        ? $"{words[1]}: {Language.GetString(skill.skillDef.skillNameToken)}"
-                        : $"{words[1]}: not ready");
+                    // The ally presses on its own client, where its skill states run with authority.
+                    bool byAlly = words.Length > 2 && words[2] == "ally";
+                    CharacterBody presser = byAlly ? Ally?.GetBody() : PlayerBody;
+                    GenericSkill skill = presser != null ? SkillOf(presser.gameObject, words[1]) : null;
+                    bool pressed = false;
+                    NetworkManagerSystem.RunOnClient(byAlly ? _allyClient : NetworkClient.allClients[0], () => pressed = skill != null && skill.ExecuteIfReady());
+                    Console.WriteLine(pressed ? $"{words[1]}: {Language.GetString(skill.skillDef.skillNameToken)}" : $"{words[1]}: not ready");
                     break;
                 case "give":
                     ItemIndex item = ItemCatalog.FindItemIndex(words[1]);
@@ -86,7 +95,8 @@ namespace BondrewdExample
                     Ping(words[1]);
                     break;
                 case "ally":
-                    CharacterMaster ally = Run.AddPlayer(NewUser("Ally", NetworkManagerSystem.AddClient()), Survivor.bodyPrefab);
+                    _allyClient = NetworkManagerSystem.AddClient();
+                    CharacterMaster ally = Run.AddPlayer(NewUser("Ally", _allyClient), Survivor.bodyPrefab);
                     Console.WriteLine($"Ally joined: {ally.GetBody()?.GetDisplayName()} at {ally.GetBody()?.footPosition}");
                     break;
                 case "teleporter":
@@ -274,7 +284,7 @@ namespace BondrewdExample
         private void HurtPlayer(float amount, bool ally)
         {
             CharacterBody attacker = _enemies.Select(m => m.GetBody()).FirstOrDefault(b => b != null);
-            CharacterMaster victimMaster = ally ? PlayerCharacterMasterController.instances.FirstOrDefault(p => p.master != Player)?.master : Player;
+            CharacterMaster victimMaster = ally ? Ally : Player;
             CharacterBody victim = victimMaster?.GetBody();
             if (victim == null)
             {
@@ -311,23 +321,32 @@ namespace BondrewdExample
                 if (skill?.skillDef != null)
                     Console.WriteLine($"  {slot}: {Language.GetString(skill.skillDef.skillNameToken)} {skill.stock}/{skill.maxStock}");
             }
-            Component controller = body.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == "BondrewdController");
-            if (controller != null)
-            {
-                Console.WriteLine($"  charge: {Read(controller, "AbyssCharge"):F1}, Blessed Form: {((bool)Read(controller, "IsOverdrive") ? $"on, {Read(controller, "OverdriveTimer"):F1}s left" : "off")}, Umbra Hands: {Read(controller, "ActiveUmbraCount")}, save cooldown: {Read(controller, "CartridgeSaveCooldown"):F1}s");
-            }
+            ShowController(body);
             ShowHud();
             ShowModel("model", body.gameObject);
             foreach (CharacterBody umbra in CharacterBody.readOnlyInstancesList.Where(b => b.baseNameToken == "BONDREWD_UMBRA_NAME"))
                 Console.WriteLine($"  umbra hand: {Describe(umbra)}");
             foreach (PlayerCharacterMasterController other in PlayerCharacterMasterController.instances.Where(p => p.master != Player))
+            {
                 Console.WriteLine($"ally: {(other.master.GetBody() != null ? Describe(other.master.GetBody()) : "dead")}");
+                ShowController(other.master.GetBody());
+            }
             foreach (CharacterMaster enemy in _enemies)
             {
                 CharacterBody enemyBody = enemy.GetBody();
                 Console.WriteLine(enemyBody != null ? $"enemy {enemy.name.Replace("Master", "")}: {Describe(enemyBody)}" : $"enemy {enemy.name.Replace("Master", "")}: dead");
                 if (enemyBody != null)
                     Console.WriteLine($"  stats: damage {enemyBody.damage:F2}, attack speed {enemyBody.attackSpeed:F2}, move speed {enemyBody.moveSpeed:F2}");
+            }
+        }
+
+        /// <summary>A Bondrewd's Abyssal Charge, Blessed Form, Umbra Hands and save cooldown.</summary>
+        private static void ShowController(CharacterBody body)
+        {
+            Component controller = body?.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == "BondrewdController");
+            if (controller != null)
+            {
+                Console.WriteLine($"  charge: {Read(controller, "AbyssCharge"):F1}, Blessed Form: {((bool)Read(controller, "IsOverdrive") ? $"on, {Read(controller, "OverdriveTimer"):F1}s left" : "off")}, Umbra Hands: {Read(controller, "ActiveUmbraCount")}, save cooldown: {Read(controller, "CartridgeSaveCooldown"):F1}s");
             }
         }
 

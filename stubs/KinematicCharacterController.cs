@@ -5,10 +5,14 @@ namespace KinematicCharacterController
     {
         private float _mustUngroundUntil = float.NegativeInfinity;
 
-        // The motor may not snap to the ground for this many seconds.
+        // The motor may not snap to the ground for this many seconds; only the peer with authority
+        // moves the body.
         public void ForceUnground(float time = 0.1f)
         {
-            _mustUngroundUntil = UnityEngine.Time.fixedTime + time;
+            if (RoR2.Util.HasEffectiveAuthority(gameObject))
+            {
+                _mustUngroundUntil = UnityEngine.Time.fixedTime + time;
+            }
         }
 
         public bool MustUnground()

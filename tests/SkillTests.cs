@@ -67,6 +67,23 @@ namespace BondrewdTests
         }
 
         [Fact]
+        public void AllysClientAsksTheHostForPullsWhichRefusesItsOwnTeamAndRelaysStrands()
+        {
+            string pull = _game.Play("start", "ally", "spawn Lemurian 2 0 16", "aim 2 1 16 ally", "press utility ally", "wait 1", "status");
+            Assert.Contains("[net] 29483 client 1 -> host", pull);
+            Assert.Contains("[net] 29482 host -> client 1", pull);
+            // Hurt on the host and pulled past the ally; the hit raised the ally's charge there.
+            Assert.Contains("enemy Lemurian: 274/300 hp at (2.00, 0.00, -6.64)", pull);
+            Assert.Contains("  charge: 3.2", pull);
+            string strands = _game.Run("aim 2 0 10 ally", "press secondary ally", "wait 1");
+            Assert.Contains("[net] 29484 client 1 -> host", strands);
+            Assert.Contains("[net] 29484 host -> client 1", strands);
+            string refused = _game.Run("aim 0 1 0 ally", "wait 4", "press utility ally", "wait 1", "status");
+            Assert.Contains("[net] 29483 client 1 -> host", refused);
+            Assert.Contains("player: 120/120 hp at (0.00, 0.00, 0.00)", refused);
+        }
+
+        [Fact]
         public void CartridgeEjectDashesWithBuffsAndChargeAndBlastsWhenBlessed()
         {
             string dash = _game.Play("select utility 1", "select special 1", "start", "spawn Lemurian 0 0 3", "aim 0 1 10", "press utility", "wait 0.3", "status");

@@ -245,7 +245,16 @@ namespace RoR2
 
         public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
 
-        public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
+        internal const short DamageMsgId = 49;
+
+        // Damage is dealt on the server: a client's hit is sent there, as the game's attacks do.
+        public void TakeDamage(DamageInfo damageInfo)
+        {
+            if (NetworkServer.active || ClientScene.readyConnection == null)
+                TakeDamageProcess(damageInfo);
+            else
+                ClientScene.readyConnection.SendToServer(DamageMsgId, () => TakeDamageProcess(damageInfo));
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void TakeDamageProcess(DamageInfo damageInfo)
@@ -841,14 +850,28 @@ namespace RoR2
         private const float Gravity = 30f;
         private const float Acceleration = 80f;
 
-        public Vector3 velocity;
+        private Vector3 _velocity;
         public Vector3 moveDirection;
         public float mass = 100f;
         public bool isGrounded = true;
 
+        // Only the peer with authority moves the body: the server's copy of a client's states
+        // does not, as the client's own movement overrides it in the game. Forces apply from anywhere.
+        public Vector3 velocity
+        {
+            get => _velocity;
+            set
+            {
+                if (Util.HasEffectiveAuthority(gameObject))
+                {
+                    _velocity = value;
+                }
+            }
+        }
+
         public KinematicCharacterController.KinematicCharacterMotor Motor => GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
 
-        public void ApplyForce(Vector3 force, bool alwaysApply = false) => velocity += force / mass;
+        public void ApplyForce(Vector3 force, bool alwaysApply = false) => _velocity += force / mass;
 
         private void Awake()
         {
@@ -865,7 +888,7 @@ namespace RoR2
             float dt = Time.fixedDeltaTime;
             KinematicCharacterController.KinematicCharacterMotor motor = Motor;
             bool heldOff = motor != null && motor.MustUnground();
-            if (heldOff || velocity.y > 0f)
+            if (heldOff || _velocity.y > 0f)
             {
                 isGrounded = false;
             }
@@ -873,17 +896,17 @@ namespace RoR2
             {
                 CharacterBody body = GetComponent<CharacterBody>();
                 Vector3 target = body != null && !body.isStunned ? moveDirection * body.moveSpeed : Vector3.zero;
-                velocity = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), target, Acceleration * dt);
+                _velocity = Vector3.MoveTowards(new Vector3(_velocity.x, 0f, _velocity.z), target, Acceleration * dt);
             }
             else
             {
-                velocity.y -= Gravity * dt;
+                _velocity.y -= Gravity * dt;
             }
-            Vector3 position = transform.position + velocity * dt;
-            if (position.y <= 0f && velocity.y <= 0f)
+            Vector3 position = transform.position + _velocity * dt;
+            if (position.y <= 0f && _velocity.y <= 0f)
             {
                 position.y = 0f;
-                velocity.y = 0f;
+                _velocity.y = 0f;
                 isGrounded = !heldOff;
             }
             transform.position = position;

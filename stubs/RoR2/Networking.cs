@@ -31,6 +31,9 @@ namespace RoR2.Networking
             return client;
         }
 
+        // Host-facing: runs code as another player's client, as that player's input runs there.
+        public static void RunOnClient(NetworkClient client, Action action) => ClientScene.Run(client, action);
+
         public static void StopHost()
         {
             NetworkClient.allClients.Clear();

@@ -370,15 +370,45 @@ namespace RoR2
     /// <summary>
     /// Runs one EntityState at a time. A next state set during a step takes over at the machine's
     /// next FixedUpdate or Update; a state with a higher minimum priority refuses weaker interrupts.
+    /// The machine of an object a client has authority over runs its states as that client, and the
+    /// server runs its own copy of each state the client changes to, as the game's networked
+    /// machines do.
     /// </summary>
     public partial class EntityStateMachine : MonoBehaviour
     {
+        internal const short SetStateMsgId = 48;
+
         public string customName;
         public SerializableEntityStateType initialStateType;
         public SerializableEntityStateType mainStateType;
 
-        public EntityState state { get; private set; }
-        internal EntityState nextState { get; private set; }
+        private readonly EntityState[] ownStates = new EntityState[2];
+        private readonly EntityState[] serverStates = new EntityState[2];
+
+        // The states of the peer running now: the server's copy while the server runs, else the owner's.
+        private EntityState[] states => NetworkServer.active && RemoteOwner != null ? serverStates : ownStates;
+
+        public EntityState state
+        {
+            get => states[0];
+            private set => states[0] = value;
+        }
+
+        internal EntityState nextState
+        {
+            get => states[1];
+            private set => states[1] = value;
+        }
+
+        // The client with authority over this object, unless it is the server's own.
+        private NetworkClient RemoteOwner
+        {
+            get
+            {
+                NetworkClient owner = GetComponent<NetworkIdentity>()?.clientAuthorityOwner?.client;
+                return owner != NetworkServer.localClient ? owner : null;
+            }
+        }
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
@@ -387,20 +417,38 @@ namespace RoR2
 
         private void Start()
         {
-            if (state == null && nextState == null)
-                SetState(initialStateType?.Instantiate() ?? new Idle());
+            RunCopies(() =>
+            {
+                if (state == null && nextState == null)
+                    SetState(initialStateType?.Instantiate() ?? new Idle());
+            });
         }
 
         private void FixedUpdate()
         {
-            ApplyNextState();
-            state?.FixedUpdate();
+            RunCopies(() =>
+            {
+                ApplyNextState();
+                state?.FixedUpdate();
+            });
         }
 
         private void Update()
         {
-            ApplyNextState();
-            state?.Update();
+            RunCopies(() =>
+            {
+                ApplyNextState();
+                state?.Update();
+            });
+        }
+
+        // A client's own copy runs as that client, then the server's copy.
+        private void RunCopies(Action step)
+        {
+            NetworkClient owner = RemoteOwner;
+            if (owner != null)
+                ClientScene.Run(owner, step);
+            step();
         }
 
         private void ApplyNextState()
@@ -422,6 +470,16 @@ namespace RoR2
         {
             newNextState.outer = this;
             nextState = newNextState;
+            NetworkClient owner = RemoteOwner;
+            if (owner == null || ClientScene.current != owner)
+                return;
+            owner.connection.SendToServer(SetStateMsgId, () =>
+            {
+                var copy = (EntityState)Activator.CreateInstance(newNextState.GetType());
+                if (copy is BaseSkillState skillState)
+                    skillState.activatorSkillSlot = (newNextState as BaseSkillState)?.activatorSkillSlot;
+                SetNextState(copy);
+            });
         }
 
         public bool SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)

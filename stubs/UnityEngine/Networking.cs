@@ -65,6 +65,15 @@ namespace UnityEngine.Networking
             _client = client;
         }
 
+        internal NetworkClient client => _client;
+
+        // The game's own messages from a client (its state changes, its hits), run on the server.
+        internal void SendToServer(short msgType, Action onServer)
+        {
+            NetworkMessage.Trace(msgType, _client, NetworkServer.localClient);
+            ClientScene.Run(NetworkServer.localClient, onServer);
+        }
+
         // A client's connection leads to the server, whose handlers run in the host's peer.
         public bool Send(short msgType, MessageBase msg)
         {
@@ -130,6 +139,7 @@ namespace UnityEngine.Networking
         // Writes the message to bytes and reads it back into the handler, run as the receiving peer.
         internal static void Deliver(NetworkClient peer, Dictionary<short, NetworkMessageDelegate> handlers, NetworkConnection conn, short msgType, MessageBase msg)
         {
+            Trace(msgType, ClientScene.current, peer);
             if (!handlers.TryGetValue(msgType, out NetworkMessageDelegate handler))
             {
                 return;
@@ -139,6 +149,15 @@ namespace UnityEngine.Networking
             NetworkMessage netMsg = new NetworkMessage { conn = conn, reader = new NetworkReader(writer.ToArray()) };
             ClientScene.Run(peer, () => handler(netMsg));
         }
+
+        // Prints a message that passes from one peer to another; the host's server and its own client are one peer.
+        internal static void Trace(short msgType, NetworkClient from, NetworkClient to)
+        {
+            if (from != to)
+                Console.WriteLine($"[net] {msgType} {PeerName(from)} -> {PeerName(to)}");
+        }
+
+        private static string PeerName(NetworkClient peer) => peer == NetworkServer.localClient ? "host" : "client " + NetworkClient.allClients.IndexOf(peer);
     }
 
     public partial class NetworkWriter
