@@ -239,6 +239,7 @@ namespace UnityEngine
         public readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+        private readonly HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -252,6 +253,7 @@ namespace UnityEngine
             colors = new Dictionary<string, Color>(source.colors);
             floats = new Dictionary<string, float>(source.floats);
             textures = new Dictionary<string, Texture>(source.textures);
+            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Shader shader { get; set; }
@@ -270,9 +272,7 @@ namespace UnityEngine
 
         public void SetTexture(string property, Texture value) => textures[property] = value;
 
-        public void EnableKeyword(string keyword)
-        {
-        }
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
 
         public bool HasProperty(string property)
         {
