@@ -728,12 +728,12 @@ namespace BondrewdMod
                 case "LowerArmL":
                 case "LowerArmR":
                     // Only the x/z distance from the bone axis is compressed; y is kept. Example:
-                    // a radius of 0.2 scales by (0.115 + 0.075 × 0.30) / 0.2 = 0.6875, giving a
-                    // radius of 0.1375.
+                    // a radius of 0.2 scales by (0.125 + 0.075 × 0.30) / 0.2 = 0.7375, giving a
+                    // radius of 0.1475.
                     float side = Mathf.Sqrt(p.x * p.x + p.z * p.z);
                     if (side > 0.125f)
                     {
-                        float scale = (0.115f + (side - 0.125f) * 0.30f) / side;
+                        float scale = (0.125f + (side - 0.125f) * 0.30f) / side;
                         p.x *= scale;
                         p.z *= scale;
                     }
@@ -1014,7 +1014,7 @@ namespace BondrewdMod
                     Texture2D nrm = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, true, true);
                     nrm.SetPixels32(pixels);
                     // The texture stays readable after upload.
-                    nrm.Apply(generateMipMaps: true, makeNoLongerReadable: false);
+                    nrm.Apply(updateMipmaps: true, makeNoLongerReadable: false);
                     UnityEngine.Object.Destroy(tex);
                     tex = nrm;
                 }

@@ -207,9 +207,9 @@ namespace BondrewdMod
 
             if (NetworkServer.active)
             {
-                // The host sends only when allClients holds more than one client; with one or
-                // none, nothing is sent.
-                if (NetworkClient.allClients.Count > 1)
+                // On a host, allClients holds only its local client, which skips the strand it
+                // drew; with none, nothing is sent.
+                if (NetworkClient.allClients.Count > 0)
                     NetworkServer.SendToAll(VisualSegMsgId, msg);
                 return;
             }

@@ -611,6 +611,10 @@ namespace BondrewdMod
                 SyncControllerState();
             }
 
+            // With no hand summoned, nothing is announced.
+            if (newMaster == null)
+                return;
+
             string durNote = BondrewdConfig.PersistentUmbraHands
                 ? "persistent"
                 : $"{Mathf.RoundToInt(baseDur)}s decay";

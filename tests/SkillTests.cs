@@ -23,6 +23,8 @@ namespace BondrewdTests
             Assert.Contains("enemy Wisp: 19", normal);
             string blessed = _game.Run("press special", "wait 4", "press secondary", "wait 1");
             Assert.Equal(14, Count(blessed, "[effect] TracerBondrewdGangwayPurple"));
+            // A locked enemy beyond the search radius from the player is still the first target.
+            Assert.Contains("enemy Lemurian: 1", _game.Play("start", "spawn Lemurian 0 0 100", "aim 0 1 100", "press secondary", "wait 1", "status"));
         }
 
         [Fact]
@@ -78,9 +80,15 @@ namespace BondrewdTests
             string strands = _game.Run("aim 2 0 10 ally", "press secondary ally", "wait 1");
             Assert.Contains("[net] 29484 client 1 -> host", strands);
             Assert.Contains("[net] 29484 host -> client 1", strands);
+            // A teammate is no Far Caress target: the ally asks for no pull, and the host's own
+            // cast leaves the ally where it stands.
             string refused = _game.Run("aim 0 1 0 ally", "wait 4", "press utility ally", "wait 1", "status");
-            Assert.Contains("[net] 29483 client 1 -> host", refused);
+            Assert.DoesNotContain("[net] 29483", refused);
             Assert.Contains("player: 120/120 hp at (0.00, 0.00, 0.00)", refused);
+            string host = _game.Play("start", "ally", "aim 2 1 0", "press utility", "wait 0.5", "status");
+            Assert.Contains("ally: 120/120 hp at (2.00, 0.00, 0.00)", host);
+            // The host's own strands reach the ally's client.
+            Assert.Contains("[net] 29484 host -> client 1", _game.Run("aim 0 0 10", "press secondary", "wait 1"));
         }
 
         [Fact]

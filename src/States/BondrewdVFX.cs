@@ -445,10 +445,13 @@ namespace BondrewdMod.States
             try
             {
                 // An unknown key returns null before any asset load starts. Both waits block the
-                // calling thread, and any exception also gives null.
+                // calling thread, and any exception also gives null. The location handle is
+                // released once its count is read.
                 var locHandle = Addressables.LoadResourceLocationsAsync(key);
                 var locations = locHandle.WaitForCompletion();
-                if (locations == null || locations.Count == 0)
+                int locationCount = locations != null ? locations.Count : 0;
+                Addressables.Release(locHandle);
+                if (locationCount == 0)
                     return null;
                 return Addressables.LoadAssetAsync<T>(key).WaitForCompletion();
             }

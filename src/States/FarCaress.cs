@@ -65,8 +65,8 @@ namespace BondrewdMod.States
 
                 var firstHurtBox = hit.collider.GetComponent<HurtBox>();
                 var firstHc = firstHurtBox != null ? firstHurtBox.healthComponent : null;
-                // The user's own hurtbox never counts as a target.
-                bool hitTarget = firstHc != null && firstHc.gameObject != gameObject;
+                // The user's own hurtbox and teammates never count as targets.
+                bool hitTarget = firstHc != null && firstHc.gameObject != gameObject && TeamComponent.GetObjectTeam(firstHc.gameObject) != GetTeam();
                 bool pullTargetEnemy = false;
 
                 if (isAuthority && hitTarget && firstHc != null)

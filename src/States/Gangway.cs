@@ -171,7 +171,8 @@ namespace BondrewdMod.States
             }
 
             int currentStep = _beamsFired;
-            var remaining = FindEnemiesNear(_currentPos, _searchRadius);
+            // The first beam looks around the aim point, so a locked enemy is hit first.
+            var remaining = FindEnemiesNear(currentStep == 0 ? _initialAimPoint : _currentPos, _searchRadius);
             // After the first beam, if nothing is in range of the last target, the search falls
             // back to the original aim point.
             if (remaining.Count == 0 && currentStep > 0)

@@ -14,7 +14,7 @@ namespace RoR2.Networking
         {
             StopHost();
             NetworkClient host = new NetworkClient();
-            NetworkClient.allClients.Add(host);
+            NetworkServer.Clients.Add(host);
             NetworkServer.localClient = host;
             ClientScene.current = host;
             onStartServerGlobal?.Invoke();
@@ -26,7 +26,7 @@ namespace RoR2.Networking
         public static NetworkClient AddClient()
         {
             NetworkClient client = new NetworkClient();
-            NetworkClient.allClients.Add(client);
+            NetworkServer.Clients.Add(client);
             ClientScene.Run(client, () => onStartClientGlobal?.Invoke(client));
             return client;
         }
@@ -36,7 +36,7 @@ namespace RoR2.Networking
 
         public static void StopHost()
         {
-            NetworkClient.allClients.Clear();
+            NetworkServer.Clients.Clear();
             NetworkServer.Handlers.Clear();
             NetworkServer.localClient = null;
             ClientScene.current = null;

@@ -23,6 +23,11 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<T>(asset);
         }
 
+        // A load here completes at once and holds nothing, so a release has nothing to free.
+        public static void Release<T>(AsyncOperationHandle<T> handle)
+        {
+        }
+
         private sealed class Location : IResourceLocation
         {
         }

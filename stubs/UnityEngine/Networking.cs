@@ -12,6 +12,9 @@ namespace UnityEngine.Networking
         internal static readonly Dictionary<short, NetworkMessageDelegate> Handlers = new Dictionary<short, NetworkMessageDelegate>();
         internal static NetworkClient localClient;
 
+        // Every client connected to the server, the host's own first.
+        internal static readonly List<NetworkClient> Clients = new List<NetworkClient>();
+
         // The server runs in the host's peer; code running as another client sees it inactive.
         public static bool active => localClient != null && ClientScene.current == localClient;
 
@@ -22,7 +25,7 @@ namespace UnityEngine.Networking
 
         public static bool SendToAll(short msgType, MessageBase msg)
         {
-            foreach (NetworkClient client in NetworkClient.allClients.ToArray())
+            foreach (NetworkClient client in Clients.ToArray())
             {
                 NetworkMessage.Deliver(client, client.handlers, client.connection, msgType, msg);
             }
@@ -44,7 +47,8 @@ namespace UnityEngine.Networking
             connection = new NetworkConnection(this);
         }
 
-        public static List<NetworkClient> allClients { get; } = new List<NetworkClient>();
+        // Each peer is its own process, so its list holds only its own client: a host's, its local one.
+        public static List<NetworkClient> allClients => ClientScene.current == null ? new List<NetworkClient>() : new List<NetworkClient> { ClientScene.current };
 
         public static bool active => ClientScene.current != null;
 
@@ -77,7 +81,7 @@ namespace UnityEngine.Networking
         // A client's connection leads to the server, whose handlers run in the host's peer.
         public bool Send(short msgType, MessageBase msg)
         {
-            if (NetworkServer.localClient == null || !NetworkClient.allClients.Contains(_client))
+            if (NetworkServer.localClient == null || !NetworkServer.Clients.Contains(_client))
             {
                 return false;
             }
@@ -157,7 +161,7 @@ namespace UnityEngine.Networking
                 Console.WriteLine($"[net] {msgType} {PeerName(from)} -> {PeerName(to)}");
         }
 
-        private static string PeerName(NetworkClient peer) => peer == NetworkServer.localClient ? "host" : "client " + NetworkClient.allClients.IndexOf(peer);
+        private static string PeerName(NetworkClient peer) => peer == NetworkServer.localClient ? "host" : "client " + NetworkServer.Clients.IndexOf(peer);
     }
 
     public partial class NetworkWriter

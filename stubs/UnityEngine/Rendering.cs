@@ -408,7 +408,7 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public void Apply(bool generateMipMaps = true, bool makeNoLongerReadable = false)
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             _readable &= !makeNoLongerReadable;
         }
