@@ -23,9 +23,10 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<T>(asset);
         }
 
-        // A load here completes at once and holds nothing, so a release has nothing to free.
+        // Frees what the handle holds: a location list is emptied, so it is not to be read after.
         public static void Release<T>(AsyncOperationHandle<T> handle)
         {
+            (handle.Result as System.Collections.IList)?.Clear();
         }
 
         private sealed class Location : IResourceLocation
