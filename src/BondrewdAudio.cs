@@ -288,9 +288,9 @@ namespace BondrewdMod
                 StopCurrent();
 
                 string eventName = EventNameFor(fileName);
-                uint requestedId = 9;
+                uint callbackFlags = (uint)(AkCallbackType.AK_EndOfEvent | AkCallbackType.AK_Duration);
                 // A playing id of 0 means the event did not post.
-                uint playingId = AkSoundEngine.PostEvent(eventName, emitter, requestedId, WwiseCallback, null);
+                uint playingId = AkSoundEngine.PostEvent(eventName, emitter, callbackFlags, WwiseCallback, null);
                 if (playingId == 0)
                 {
                     if (ReportedMissingEvents.Add(eventName))

@@ -118,7 +118,7 @@ namespace BondrewdMod
             {
                 // Stacks are clamped at 15, not at MaxAscentCurseStacks. At 15 stacks move and
                 // attack speed become x0.55 and damage x0.70; at 10 they are x0.70 and x0.80.
-                int count = Mathf.Min(body.GetBuffCount(BondrewdBuffs.ShakerNeedle), 15);
+                int count = Mathf.Min(body.GetBuffCount(BondrewdBuffs.ShakerNeedle), BondrewdSynergies.AbsoluteMaxAscentCurseStacks);
                 if (count > 0)
                 {
                     _setMoveSpeed(body, body.moveSpeed * (1f - (CurseMovePenaltyPerStack * count)));
@@ -152,7 +152,7 @@ namespace BondrewdMod
             {
                 // Same 15-stack clamp as the needle: 5 stacks take x1.10 damage and 15 stacks take
                 // x1.30.
-                int unravelCount = Mathf.Min(body.GetBuffCount(BondrewdBuffs.Unraveled), 15);
+                int unravelCount = Mathf.Min(body.GetBuffCount(BondrewdBuffs.Unraveled), BondrewdSynergies.AbsoluteMaxUnravelStacks);
                 if (unravelCount > 0)
                 {
                     __0.damage *= 1f + (BondrewdStatHooks.UnravelDamageTakenPerStack * unravelCount);

@@ -37,7 +37,7 @@ namespace BondrewdMod
         private BondrewdBoneSync _sync;
         private SurvivorMannequinSlotController _slot;
         private Loadout _loadout;
-        private BodyIndex _bodyIndex = (BodyIndex)(-1);
+        private BodyIndex _bodyIndex = BodyIndex.None;
         /// <summary>
         /// Index of each slot's GenericSkill in the body prefab's component order, which is the
         /// index GetSkillVariant takes. -1 means unresolved, and that slot is skipped.
@@ -118,7 +118,7 @@ namespace BondrewdMod
             // Returning here leaves _initialized false. The first poll that actually reads a
             // loadout then only records a baseline, so a player who joins late does not trigger a
             // burst of reactions.
-            if (user == null || user.networkLoadout == null || _loadout == null || _bodyIndex == (BodyIndex)(-1))
+            if (user == null || user.networkLoadout == null || _loadout == null || _bodyIndex == BodyIndex.None)
             {
                 return;
             }

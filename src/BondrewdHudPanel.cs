@@ -390,7 +390,7 @@ namespace BondrewdMod
                 // Threshold is in percent, so a threshold of 75 puts the notch at 0.75 of the bar.
                 // This overwrites the 0.75 set when the notch was built.
                 float thresholdNorm = Mathf.Clamp01(threshold / 100f);
-                float chargeNorm = Mathf.Clamp01(ctrl.AbyssCharge / 100f);
+                float chargeNorm = Mathf.Clamp01(ctrl.AbyssCharge / BondrewdController.MaxCharge);
                 // Compares the unclamped charge, and counts a cooldown of exactly 0 as ready.
                 bool saveReady = ctrl.AbyssCharge >= threshold && ctrl.CartridgeSaveCooldown <= 0f;
 

@@ -72,7 +72,7 @@ namespace BondrewdMod
             int maskStacks = Count(body, RoR2Content.Items.GhostOnKill)
                 + Count(body, DLC1Content.Items.EquipmentMagazineVoid)
                 + Count(body, DLC1Content.Items.VoidMegaCrabItem);
-            return 5 + Mathf.Min(5, maskStacks);
+            return BondrewdUmbraSquad.BaseMaxConvertedUmbras + Mathf.Min(5, maskStacks);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace BondrewdMod
         public static int GetMaxUnravelStacks(CharacterBody body)
         {
             // A base of 10 plus 1 per FocusConvergence; 5 stacks already reach the hard cap of 15.
-            return Mathf.Min(AbsoluteMaxUnravelStacks, 10 + Count(body, RoR2Content.Items.FocusConvergence));
+            return Mathf.Min(AbsoluteMaxUnravelStacks, BondrewdStatHooks.BaseMaxUnravelStacks + Count(body, RoR2Content.Items.FocusConvergence));
         }
 
         public static int GetMaxAscentCurseStacks(CharacterBody body)
@@ -210,7 +210,7 @@ namespace BondrewdMod
             int bleedBonus = Count(body, RoR2Content.Items.BleedOnHit)
                              + Count(body, DLC1Content.Items.BleedOnHitVoid);
             // Both bleed items count; 5 stacks in total reach the hard cap of 15.
-            return Mathf.Min(AbsoluteMaxAscentCurseStacks, 10 + bleedBonus);
+            return Mathf.Min(AbsoluteMaxAscentCurseStacks, BondrewdStatHooks.BaseMaxAscentCurseStacks + bleedBonus);
         }
 
         public static float GetNeedleDetonationMultiplier(CharacterBody body)

@@ -52,7 +52,7 @@ namespace BondrewdMod.States
 
                 var mainTendril = new Color(0.06f, 0.03f, 0.12f, 0.98f);
                 var mainHalo = new Color(0.65f, 0.25f, 1f, 0.92f);
-                BondrewdVfx.SpawnTendrilStrand(chestPoint, hit.point, mainTendril, mainHalo, 0.26f, MaxDuration, MaxDuration, 0f);
+                BondrewdVfx.SpawnTendrilStrand(chestPoint, hit.point, mainTendril, mainHalo, 0.26f, MaxDuration, 0.35f, 0f);
                 
                 var innerTendril = new Color(0.03f, 0.02f, 0.06f, 0.95f);
                 var innerHalo = new Color(0.45f, 0.85f, 1f, 0.85f);
@@ -132,7 +132,7 @@ namespace BondrewdMod.States
 
                 var mainTendrilEmpty = new Color(0.06f, 0.03f, 0.12f, 0.95f);
                 var mainHaloEmpty = new Color(0.65f, 0.25f, 1f, 0.8f);
-                BondrewdVfx.SpawnTendrilStrand(chestPoint, chestPoint + aimRay.direction * 16f, mainTendrilEmpty, mainHaloEmpty, 0.22f, 0.25f, MaxDuration, 0f);
+                BondrewdVfx.SpawnTendrilStrand(chestPoint, chestPoint + aimRay.direction * 16f, mainTendrilEmpty, mainHaloEmpty, 0.22f, 0.25f, 0.35f, 0f);
             }
 
             if (NetworkServer.active && characterBody != null)

@@ -156,7 +156,7 @@ namespace BondrewdMod.States
                 isCrit        = RollCrit(),
                 procCoefficient = 1f,
                 maxDistance   = range,
-                radius        = _blessed ? DamageCoefficient : 1.5f,
+                radius        = _blessed ? 2.2f : 1.5f,
                 falloffModel  = BulletAttack.FalloffModel.None,
                 stopperMask   = LayerIndex.world.mask,
                 tracerEffectPrefab = null,
