@@ -450,8 +450,7 @@ namespace BondrewdMod {
             float walkWeight = grounded * (1f - Mathf.Clamp01((horizontalMagnitude - 0.15f) / 1.15f));
             if (grounded > 0.02f) {
                 // Calm the torso toward its rest pose.
-                float torsoRest = Mathf.Lerp(0.45f, 0.78f, walkWeight) * grounded;
-                BlendBoneLocalTowardsRest("Hips", torsoRest);
+                BlendBoneLocalTowardsRest("Hips", Mathf.Lerp(0.45f, 0.78f, walkWeight) * grounded);
                 BlendBoneLocalTowardsRest("Spine", Mathf.Lerp(0.32f, 0.62f, walkWeight) * grounded);
                 BlendBoneLocalTowardsRest("Chest", Mathf.Lerp(0.32f, 0.62f, walkWeight) * grounded);
                 // Walking only: pull the leg/foot cycle back toward its rest pose.

@@ -374,8 +374,7 @@ namespace BondrewdMod
             Transform[] boneTransforms = new Transform[_cachedBones.Length];
             for (int i = 0; i < _cachedBones.Length; i++)
             {
-                GameObject boneObj = new GameObject(_cachedBones[i].Name);
-                boneTransforms[i] = boneObj.transform;
+                boneTransforms[i] = new GameObject(_cachedBones[i].Name).transform;
             }
 
             for (int i = 0; i < _cachedBones.Length; i++)
@@ -801,8 +800,7 @@ namespace BondrewdMod
             Transform[] bones = new Transform[_cachedBones.Length];
             for (int i = 0; i < _cachedBones.Length; i++)
             {
-                GameObject boneObj = new GameObject(_cachedBones[i].Name);
-                bones[i] = boneObj.transform;
+                bones[i] = new GameObject(_cachedBones[i].Name).transform;
             }
             for (int i = 0; i < _cachedBones.Length; i++)
             {

@@ -695,11 +695,10 @@ namespace BondrewdMod
 
             body.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 3f);
 
-            Vector3 burstPos = body.footPosition;
             if (BondrewdVfx.AbyssExplosion != null)
                 EffectManager.SpawnEffect(
                     BondrewdVfx.AbyssExplosion,
-                    new EffectData { origin = burstPos, scale = 10f },
+                    new EffectData { origin = body.footPosition, scale = 10f },
                     transmit: true);
             BondrewdController.EmitServerSound("Play_voidman_R_pop", body.gameObject);
             BondrewdNetwork.BroadcastVoice(

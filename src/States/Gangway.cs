@@ -132,11 +132,7 @@ namespace BondrewdMod.States
                 };
             }
 
-            Vector3 origin = aimRay.origin;
-            Vector3 direction = aimRay.direction;
-            float length = maxDistance;
-
-            if (Physics.Raycast(origin, direction, out var worldHit, length, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aimRay.origin, aimRay.direction, out var worldHit, maxDistance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
             {
                 // Any HurtBox hit counts as locked, with no team check here.
                 var bodyHurtBox = worldHit.collider.GetComponent<HurtBox>();
@@ -222,7 +218,7 @@ namespace BondrewdMod.States
             float finalLength = Mathf.Max(1f, dirVec.magnitude);
             Vector3 shootDir = dirVec / finalLength;
 
-            var attack = new BulletAttack
+            new BulletAttack
             {
                 owner = gameObject,
                 weapon = gameObject,
@@ -241,8 +237,7 @@ namespace BondrewdMod.States
                 stopperMask = LayerIndex.world.mask,
                 tracerEffectPrefab = BondrewdVfx.GangwayTracer,
                 hitEffectPrefab = BondrewdVfx.VoidImpact
-            };
-            attack.Fire();
+            }.Fire();
             
             SpawnGangwaySegment(shootFrom, targetPos, 0.24f, 0.24f);
 
@@ -257,7 +252,7 @@ namespace BondrewdMod.States
             // Only the first ricochet segment deals damage; later bounces fire with 0 damage.
             int currentStep = _beamsFired;
 
-            var emptyAttack = new BulletAttack
+            new BulletAttack
             {
                 owner = gameObject,
                 weapon = gameObject,
@@ -276,8 +271,7 @@ namespace BondrewdMod.States
                 stopperMask = LayerIndex.world.mask,
                 tracerEffectPrefab = BondrewdVfx.GangwayTracer,
                 hitEffectPrefab = BondrewdVfx.VoidImpact
-            };
-            emptyAttack.Fire();
+            }.Fire();
 
             // This raycast uses the same 90-unit range as the bullet above, so the visual bounce
             // follows the shot.

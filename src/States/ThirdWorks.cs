@@ -55,7 +55,7 @@ namespace BondrewdMod.States
                     PullEnemiesTowardPoint(hitCenter, pullRadius);
                 }
 
-                var attack = new BlastAttack
+                new BlastAttack
                 {
                     attacker = gameObject,
                     inflictor = gameObject,
@@ -68,8 +68,7 @@ namespace BondrewdMod.States
                     damageType = DamageType.Stun1s | DamageTypeCombo.GenericSecondary,
                     crit = RollCrit(),
                     procCoefficient = 1f
-                };
-                attack.Fire();
+                }.Fire();
             }
         }
 
