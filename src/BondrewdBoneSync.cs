@@ -161,7 +161,7 @@ namespace BondrewdMod {
             "UpperLeg.R", "LowerLeg.R", "Foot.R", "Toes.R",
         };
 
-        private static readonly string[] FingerCurlBones = {
+        internal static readonly string[] FingerCurlBones = {
             "Index.L", "IndexMid.L", "IndexTip.L",
             "Middle.L", "MiddleMid.L", "MiddleTip.L",
             "Ring.L", "RingMid.L", "RingTip.L",
@@ -171,12 +171,6 @@ namespace BondrewdMod {
             "Ring.R", "RingMid.R", "RingTip.R",
             "Pinkie.R", "PinkieMid.R", "PinkieTip.R",
         };
-
-        /// <summary>
-        /// Refers to the same array instance as FingerCurlBones, so a write through either name
-        /// affects both.
-        /// </summary>
-        internal static readonly string[] FingerBonesPublic = FingerCurlBones;
 
         public void SetIsDisplay(bool isDisplay) => _isDisplay = isDisplay;
 
@@ -422,10 +416,10 @@ namespace BondrewdMod {
             float rootVert = worldVelocity.y;
 
             // Turn rate is taken from the model's forward axis, so strafing doesn't read as turning.
-            float inputFacingChange = Vector3.SignedAngle(_prevForward, facingRoot.forward, Vector3.up);
+            float facingChange = Vector3.SignedAngle(_prevForward, facingRoot.forward, Vector3.up);
             // Degrees per second. Example: 2° in a 1/60 s frame is 120°/s, and 120 * 0.08 = 9.6,
             // inside the ±14 clamp.
-            float rootTurnDeg = inputFacingChange / dt;
+            float rootTurnDeg = facingChange / dt;
             _prevForward = facingRoot.forward;
 
             // Exponential low-pass, ~10/s.
@@ -468,29 +462,29 @@ namespace BondrewdMod {
                     Vector3 bodyOrigin = _targetHips != null ? _targetHips.position : transform.position;
                     // Signed lateral offset of each foot from the hips along the facing right
                     // axis.
-                    float indentL = Vector3.Dot(footLTransform.position - bodyOrigin, facingRoot.right);
-                    float indentR = Vector3.Dot(footRTransform.position - bodyOrigin, facingRoot.right);
-                    float footRestHeight = Mathf.Lerp(0.155f, 0.175f, walkWeight);
+                    float footOffsetL = Vector3.Dot(footLTransform.position - bodyOrigin, facingRoot.right);
+                    float footOffsetR = Vector3.Dot(footRTransform.position - bodyOrigin, facingRoot.right);
+                    float footRestOffset = Mathf.Lerp(0.155f, 0.175f, walkWeight);
 
                     float plantStrength = Mathf.Lerp(4.2f, 3.0f, walkWeight) * grounded;
-                    float liftL = Mathf.Clamp((indentL - -footRestHeight) * 56f, 0f, 18f) * grounded;
-                    float ankleL = plantStrength + liftL;
-                    RotateAroundAxis("UpperLeg.L", facingRoot.forward, -ankleL);
-                    RotateAroundAxis("Foot.L", facingRoot.forward, ankleL * 0.65f);
+                    float liftL = Mathf.Clamp((footOffsetL - -footRestOffset) * 56f, 0f, 18f) * grounded;
+                    float legRollL = plantStrength + liftL;
+                    RotateAroundAxis("UpperLeg.L", facingRoot.forward, -legRollL);
+                    RotateAroundAxis("Foot.L", facingRoot.forward, legRollL * 0.65f);
                     RotateAroundAxis("Foot.L", facingRoot.up, -4f * grounded);
-                    // Example: rest height 0.175 and indentR 0.1 give (0.075 * 56) = 4.2° of lift,
+                    // Example: rest offset 0.175 and footOffsetR 0.1 give (0.075 * 56) = 4.2° of lift,
                     // capped at 18°.
-                    float liftR = Mathf.Clamp((footRestHeight - indentR) * 56f, 0f, 18f) * grounded;
-                    float ankleR = plantStrength + liftR;
-                    RotateAroundAxis("UpperLeg.R", facingRoot.forward, ankleR);
-                    RotateAroundAxis("Foot.R", facingRoot.forward, -ankleR * 0.65f);
+                    float liftR = Mathf.Clamp((footRestOffset - footOffsetR) * 56f, 0f, 18f) * grounded;
+                    float legRollR = plantStrength + liftR;
+                    RotateAroundAxis("UpperLeg.R", facingRoot.forward, legRollR);
+                    RotateAroundAxis("Foot.R", facingRoot.forward, -legRollR * 0.65f);
                     RotateAroundAxis("Foot.R", facingRoot.up, 4f * grounded);
                 }
             }
 
             // Weight 0.85 grounded (0.5 while sprinting), easing to 0.25 in the air.
-            float presenceWeight = Mathf.Lerp(sprinting ? 0.5f : 0.85f, 0.25f, 1f - grounded);
-            if (presenceWeight > 0.02f) {
+            float armHangWeight = Mathf.Lerp(sprinting ? 0.5f : 0.85f, 0.25f, 1f - grounded);
+            if (armHangWeight > 0.02f) {
                 // Arms swing opposite to the stride.
                 float strideBias = 0f;
                 if (_targetByName.TryGetValue("LowerLeg.L", out Transform calfL) && _targetByName.TryGetValue("LowerLeg.R", out Transform calfR)) {
@@ -515,7 +509,7 @@ namespace BondrewdMod {
                 ResetBoneLocal("Hand.R");
                 AimBone("UpperArm.R", "LowerArm.R", facingRoot.TransformDirection(new Vector3(0.26f, -0.94f, 0.04f + armBias * 0.55f)));
                 AimBone("LowerArm.R", "Hand.R", facingRoot.TransformDirection(new Vector3(0.07f, -0.88f, 0.22f + armBias * 0.85f)), facingRoot.TransformDirection(new Vector3(0.92f, 0.08f, -0.22f)));
-                BlendFromSnapshots(preArmLocals, presenceWeight);
+                BlendFromSnapshots(preArmLocals, armHangWeight);
             }
         }
 
@@ -534,20 +528,20 @@ namespace BondrewdMod {
             // Gait saturates at a forward speed of 10. The wiggle runs at about 1.67 Hz (10.5
             // rad/s) with amplitude `gait`.
             float gait = Mathf.Clamp01(Mathf.Abs(_smoothFwd) / 10f);
-            float wig = Mathf.Sin(Time.time * 10.5f) * gait;
+            float wiggle = Mathf.Sin(Time.time * 10.5f) * gait;
 
             // Example: forward speed 10 gives 14.5°, within the 22° cap. Falling (negative
             // vertical) adds up to 15°.
             float swayPitch = Mathf.Clamp(_smoothFwd * 1.45f, -4f, 22f) + Mathf.Clamp(-_smoothVert * 0.9f, -6f, 15f);
             float frontPitch = Mathf.Clamp(_smoothFwd * 0.7f, -4f, 12f);
-            RotateAroundAxis("CoatBack.L", facingRoot.right, swayPitch + wig * 4.5f);
-            RotateAroundAxis("CoatBack.R", facingRoot.right, swayPitch - wig * 4.5f);
+            RotateAroundAxis("CoatBack.L", facingRoot.right, swayPitch + wiggle * 4.5f);
+            RotateAroundAxis("CoatBack.R", facingRoot.right, swayPitch - wiggle * 4.5f);
             RotateAroundAxis("CoatBack.L", facingRoot.forward, -_smoothSide * 0.8f - _smoothTurn * 0.5f);
             RotateAroundAxis("CoatBack.R", facingRoot.forward, -_smoothSide * 0.8f - _smoothTurn * 0.5f);
-            RotateAroundAxis("CoatFront.L", facingRoot.right, frontPitch - wig * 2.5f);
-            RotateAroundAxis("CoatFront.R", facingRoot.right, frontPitch + wig * 2.5f);
+            RotateAroundAxis("CoatFront.L", facingRoot.right, frontPitch - wiggle * 2.5f);
+            RotateAroundAxis("CoatFront.R", facingRoot.right, frontPitch + wiggle * 2.5f);
 
-            float whistlePitch = Mathf.Abs(wig) * 6f + Mathf.Clamp(-_smoothVert * 0.75f, -4f, 12f);
+            float whistlePitch = Mathf.Abs(wiggle) * 6f + Mathf.Clamp(-_smoothVert * 0.75f, -4f, 12f);
             RotateAroundAxis("Whistle.001", facingRoot.right, whistlePitch);
             RotateAroundAxis("Whistle.001", facingRoot.forward, Mathf.Clamp(_smoothSide * 0.9f + _smoothTurn, -14f, 14f));
         }
@@ -1013,11 +1007,11 @@ namespace BondrewdMod {
                 return;
             }
 
-            float restingGroundY = Mathf.Min(Mathf.Min(ankleL.position.y - _heelDropL, toeL.position.y),
+            float currentGroundY = Mathf.Min(Mathf.Min(ankleL.position.y - _heelDropL, toeL.position.y),
                                         Mathf.Min(ankleR.position.y - _heelDropR, toeR.position.y));
             // Lifts by at most 0.25 m and drops by at most 0.35 m. Example: feet 0.4 m too high
             // move down only 0.35 m this frame.
-            float floorGap = Mathf.Clamp(targetGroundY - restingGroundY, -0.35f, 0.25f);
+            float floorGap = Mathf.Clamp(targetGroundY - currentGroundY, -0.35f, 0.25f);
             _targetHips.position += new Vector3(0f, floorGap, 0f);
         }
 
@@ -1084,12 +1078,12 @@ namespace BondrewdMod {
             float t = Mathf.Clamp01(_poseElapsed / _poseDuration);
             Transform root = transform.parent != null ? transform.parent : transform;
             // Aim pitch in degrees from the body's aim direction, clamped.
-            float aimUp = 0f;
+            float aimPitch = 0f;
             if (_body != null && _body.inputBank != null) {
                 // Aim y is clamped to ±0.85 (about ±58°) before Asin, then the result is clamped
                 // to ±45°. Looking up gives a negative pitch.
                 float pitch = -Mathf.Asin(Mathf.Clamp(_body.inputBank.aimDirection.y, -0.85f, 0.85f));
-                aimUp = Mathf.Clamp(pitch * 57.2957795f, -45f, 45f);
+                aimPitch = Mathf.Clamp(pitch * 57.2957795f, -45f, 45f);
             }
 
             // Gameplay poses touch only the upper body, so the legs stay on the locomotion layers.
@@ -1124,12 +1118,12 @@ namespace BondrewdMod {
                     ApplyDisplayLegStance(root, -16f, 2f, -3f, 13f, 7f, 12f, 10f, 4f, -18f, 6f, 8f, 22f, 0f);
                 }
 
-                RotateAroundAxis("Spine", root.right, aimUp * 0.2f - 2.0f);
+                RotateAroundAxis("Spine", root.right, aimPitch * 0.2f - 2.0f);
                 RotateAroundAxis("Chest", root.up, -10f);
-                RotateAroundAxis("Chest", root.right, aimUp * 0.3f - 3.0f + bow);
+                RotateAroundAxis("Chest", root.right, aimPitch * 0.3f - 3.0f + bow);
                 RotateAroundAxis("Neck", root.up, 4f);
                 RotateAroundAxis("Head", root.up, 6.0f);
-                RotateAroundAxis("Head", root.right, aimUp * 0.45f + 4.0f + bow * 0.6f);
+                RotateAroundAxis("Head", root.right, aimPitch * 0.45f + 4.0f + bow * 0.6f);
                 RotateAroundAxis("Shoulder.R", root.forward, 10f);
                 AimBone("UpperArm.R", "LowerArm.R",
                     root.TransformDirection(new Vector3(0.56f, 0.05f, 0.82f)));
@@ -1150,7 +1144,7 @@ namespace BondrewdMod {
                 float sinceStab = _poseElapsed - (_poseChained ? 0f : 0.12f * _poseDuration);
                 float stab = sinceStab >= 0f ? Mathf.Exp(-sinceStab * 22f) : 0f;
                 // Odd variants use the alternate arm line.
-                bool headLeft = (_poseVariant & 1) == 1;
+                bool altArmLine = (_poseVariant & 1) == 1;
 
                 if (_isDisplay) {
                     poseRootOffset = root.forward * 0.04f + root.right * -0.020f;
@@ -1158,16 +1152,16 @@ namespace BondrewdMod {
                 }
 
                 RotateAroundAxis("Spine", root.up, -6f);
-                RotateAroundAxis("Spine", root.right, aimUp * 0.15f);
+                RotateAroundAxis("Spine", root.right, aimPitch * 0.15f);
                 RotateAroundAxis("Chest", root.up, -14f);
-                RotateAroundAxis("Chest", root.right, aimUp * 0.30f - 5.0f * stab);
+                RotateAroundAxis("Chest", root.right, aimPitch * 0.30f - 5.0f * stab);
                 RotateAroundAxis("Head", root.up, 16f);
-                RotateAroundAxis("Head", root.right, aimUp * 0.45f + 2.0f * stab);
+                RotateAroundAxis("Head", root.right, aimPitch * 0.45f + 2.0f * stab);
 
-                Quaternion snap = Quaternion.AngleAxis(aimUp * 0.85f, Vector3.right);
-                Quaternion settle = Quaternion.AngleAxis(aimUp * 0.5f, Vector3.right);
-                Vector3 dir = snap * new Vector3(headLeft ? 0.13f : 0.09f, 0.04f * stab, 0.99f);
-                Vector3 hand = settle * (headLeft ? new Vector3(-0.16f, 0.90f, -0.40f) : new Vector3(-0.22f, 0.86f, -0.46f));
+                Quaternion snap = Quaternion.AngleAxis(aimPitch * 0.85f, Vector3.right);
+                Quaternion settle = Quaternion.AngleAxis(aimPitch * 0.5f, Vector3.right);
+                Vector3 dir = snap * new Vector3(altArmLine ? 0.13f : 0.09f, 0.04f * stab, 0.99f);
+                Vector3 hand = settle * (altArmLine ? new Vector3(-0.16f, 0.90f, -0.40f) : new Vector3(-0.22f, 0.86f, -0.46f));
                 Vector3 palm = new Vector3(0.88f, 0.12f, 0.45f);
 
                 RotateAroundAxis("Shoulder.R", root.forward, 8f + 3f * stab);
@@ -1187,14 +1181,14 @@ namespace BondrewdMod {
                     ApplyDisplayLegStance(root, -14f, 2f, -2f, 12f, 7f, 12f, 16f, 4f, -18f, 6f, 8f, 26f, 0f);
                 }
                 RotateAroundAxis("Chest", root.up, -8f);
-                RotateAroundAxis("Chest", root.right, aimUp * 0.35f + bob);
+                RotateAroundAxis("Chest", root.right, aimPitch * 0.35f + bob);
                 RotateAroundAxis("Head", root.up, 8f);
-                RotateAroundAxis("Head", root.right, aimUp * 0.4f);
+                RotateAroundAxis("Head", root.right, aimPitch * 0.4f);
 
-                // The arm follows the aim. Example: aimUp 45 subtracts about 0.495 from the y
+                // The arm follows the aim. Example: aimPitch 45 subtracts about 0.495 from the y
                 // component.
-                AimBone("UpperArm.R", "LowerArm.R", root.TransformDirection(new Vector3(0.24f, -0.05f - Mathf.Sin(aimUp * Mathf.Deg2Rad) * 0.7f, 0.96f)));
-                AimBone("LowerArm.R", "Hand.R", root.TransformDirection(new Vector3(0.05f, 0.08f - Mathf.Sin(aimUp * Mathf.Deg2Rad) * 0.7f, 0.99f)), root.TransformDirection(new Vector3(0.85f, 0.35f, 0f)));
+                AimBone("UpperArm.R", "LowerArm.R", root.TransformDirection(new Vector3(0.24f, -0.05f - Mathf.Sin(aimPitch * Mathf.Deg2Rad) * 0.7f, 0.96f)));
+                AimBone("LowerArm.R", "Hand.R", root.TransformDirection(new Vector3(0.05f, 0.08f - Mathf.Sin(aimPitch * Mathf.Deg2Rad) * 0.7f, 0.99f)), root.TransformDirection(new Vector3(0.85f, 0.35f, 0f)));
                 AimBone("UpperArm.L", "LowerArm.L", root.TransformDirection(new Vector3(-0.26f, -0.94f, -0.05f)));
                 AimBone("LowerArm.L", "Hand.L", root.TransformDirection(new Vector3(-0.1f, -0.88f, 0.32f)));
             } else if (_activePose == BondrewdPose.ThirdWorks) {
@@ -1226,12 +1220,12 @@ namespace BondrewdMod {
                     poseRootOffset = -root.forward * 0.055f + root.right * 0.030f;
                     ApplyDisplayLegStance(root, 12f, -4f, 2f, -22f, 9f, 10f, 32f, 0f, 16f, 9f, 14f, 16f, 0f);
                 }
-                RotateAroundAxis("Chest", root.right, 10f + aimUp * 0.40f);
-                float cudgelYaw = -Mathf.Sin(aimUp * Mathf.Deg2Rad) * 0.75f;
-                AimBone("UpperArm.R", "LowerArm.R", root.TransformDirection(new Vector3(0.18f, 0.05f + cudgelYaw, 0.98f)));
-                AimBone("LowerArm.R", "Hand.R", root.TransformDirection(new Vector3(0.05f, 0.05f + cudgelYaw, 0.99f)), root.TransformDirection(new Vector3(0f, 0.95f, 0f)));
-                AimBone("UpperArm.L", "LowerArm.L", root.TransformDirection(new Vector3(-0.18f, -0.05f + cudgelYaw, 0.97f)));
-                AimBone("LowerArm.L", "Hand.L", root.TransformDirection(new Vector3(-0.08f, -0.02f + cudgelYaw, 0.99f)), root.TransformDirection(new Vector3(0f, 0.95f, 0f)));
+                RotateAroundAxis("Chest", root.right, 10f + aimPitch * 0.40f);
+                float aimLift = -Mathf.Sin(aimPitch * Mathf.Deg2Rad) * 0.75f;
+                AimBone("UpperArm.R", "LowerArm.R", root.TransformDirection(new Vector3(0.18f, 0.05f + aimLift, 0.98f)));
+                AimBone("LowerArm.R", "Hand.R", root.TransformDirection(new Vector3(0.05f, 0.05f + aimLift, 0.99f)), root.TransformDirection(new Vector3(0f, 0.95f, 0f)));
+                AimBone("UpperArm.L", "LowerArm.L", root.TransformDirection(new Vector3(-0.18f, -0.05f + aimLift, 0.97f)));
+                AimBone("LowerArm.L", "Hand.L", root.TransformDirection(new Vector3(-0.08f, -0.02f + aimLift, 0.99f)), root.TransformDirection(new Vector3(0f, 0.95f, 0f)));
             } else if (_activePose == BondrewdPose.Blessing) {
                 float rise = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 0.20f));
                 float fade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 0.65f) / 0.35f));

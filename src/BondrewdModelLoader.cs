@@ -574,12 +574,12 @@ namespace BondrewdMod
                 anchor.rotation = originalBindWorldRot;
 
                 // Cancel the bone's world scale so the anchor ends up at the model's scale times the spec's scale.
-                float sourceBoneScale = modelTransform.lossyScale.x;
-                float targetBondrewdScale = bondrewdBone.lossyScale.x;
+                float modelScale = modelTransform.lossyScale.x;
+                float boneScale = bondrewdBone.lossyScale.x;
                 // Near-zero or negative bone scale skips the division and uses the spec scale as
                 // the local scale.
-                float relativeScale = targetBondrewdScale > 0.0001f
-                    ? spec.UniformScale * (sourceBoneScale / targetBondrewdScale)
+                float relativeScale = boneScale > 0.0001f
+                    ? spec.UniformScale * (modelScale / boneScale)
                     : spec.UniformScale;
                 anchor.localScale = Vector3.one * relativeScale;
 
@@ -729,10 +729,10 @@ namespace BondrewdMod
                     // Only the x/z distance from the bone axis is compressed; y is kept. Example:
                     // a radius of 0.2 scales by (0.125 + 0.075 × 0.30) / 0.2 = 0.7375, giving a
                     // radius of 0.1475.
-                    float side = Mathf.Sqrt(p.x * p.x + p.z * p.z);
-                    if (side > 0.125f)
+                    float radius = Mathf.Sqrt(p.x * p.x + p.z * p.z);
+                    if (radius > 0.125f)
                     {
-                        float scale = (0.125f + (side - 0.125f) * 0.30f) / side;
+                        float scale = (0.125f + (radius - 0.125f) * 0.30f) / radius;
                         p.x *= scale;
                         p.z *= scale;
                     }
@@ -846,7 +846,7 @@ namespace BondrewdMod
             if (bonesByName.TryGetValue("LowerArm.R", out Transform lowerArmRight))
                 lowerArmRight.rotation = Quaternion.AngleAxis(-45f, aimRight) * lowerArmRight.rotation;
 
-            foreach (string fingerBoneName in BondrewdBoneSync.FingerBonesPublic)
+            foreach (string fingerBoneName in BondrewdBoneSync.FingerCurlBones)
             {
                 if (!bonesByName.TryGetValue(fingerBoneName, out Transform finger)) continue;
                 // Names ending in ".L" curl one way, and every other finger name curls the
