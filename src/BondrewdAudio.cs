@@ -120,8 +120,8 @@ namespace BondrewdMod
             if (_bankLoaded) return true;
             if (_bankUnavailable) return false;
 
-            string bank = Path.Combine(BondrewdPlugin.PluginDirectory, "Assets", "Audio", BankFileName);
-            if (!File.Exists(bank))
+            string bankPath = Path.Combine(BondrewdPlugin.PluginDirectory, "Assets", "Audio", BankFileName);
+            if (!File.Exists(bankPath))
             {
                 _bankUnavailable = true;
                 BondrewdPlugin.Log?.LogWarning($"{BankFileName} not found; voice lines will use the winmm fallback (no 3D audio).");
@@ -133,7 +133,7 @@ namespace BondrewdMod
                 if (!AkSoundEngine.IsInitialized())
                     return false; // retry on the next play attempt
 
-                byte[] data = File.ReadAllBytes(bank);
+                byte[] data = File.ReadAllBytes(bankPath);
                 // Pinned so the GC cannot move the array while Wwise reads from its address. The
                 // pin is freed right after the copying load.
                 GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -428,8 +428,8 @@ namespace BondrewdMod
                 }
 
                 // MCI volume runs 0 to 1000, so 0.34 becomes 340.
-                int percent = Mathf.Clamp(Mathf.RoundToInt(final * 1000f), 0, 1000);
-                mciSendString($"setaudio {Alias} volume to {percent}", null, 0, IntPtr.Zero);
+                int mciVolume = Mathf.Clamp(Mathf.RoundToInt(final * 1000f), 0, 1000);
+                mciSendString($"setaudio {Alias} volume to {mciVolume}", null, 0, IntPtr.Zero);
                 mciSendString($"play {Alias} from 0", null, 0, IntPtr.Zero);
                 return true;
             }

@@ -339,7 +339,7 @@ namespace BondrewdMod
 
             BondrewdUmbraSquad squad = EnsureSquad();
 
-            // 1. Inverse Void Burden (Umbra Canopy aura)
+            // Inverse Void Burden (Umbra Canopy aura)
             if ((type & DamageType.BypassArmor) == 0 && damageInfo.attacker != null &&
                 damageInfo.attacker != gameObject && squad != null && squad.SummonedCount > 0 &&
                 damageInfo.damage > 0.5f)
@@ -363,18 +363,18 @@ namespace BondrewdMod
             }
 
             // Apply crit and armor to the projected damage
-            float baseDamage = damageInfo.damage * (damageInfo.crit ? 2.0f : 1.0f);
+            float projectedDamage = damageInfo.damage * (damageInfo.crit ? 2.0f : 1.0f);
             if ((type & DamageType.BypassArmor) == 0)
             {
                 float armor = _body.armor;
                 // Positive armor: 50 armor gives 100/150 ≈ 0.67. Negative armor amplifies: −50
                 // gives 2 − 100/150 ≈ 1.33.
                 float mitigation = armor >= 0f ? (100f / (100f + armor)) : (2f - (100f / (100f - armor)));
-                baseDamage *= mitigation;
+                projectedDamage *= mitigation;
             }
 
             // Check if damage is lethal
-            if (baseDamage >= hc.combinedHealth)
+            if (projectedDamage >= hc.combinedHealth)
             {
                 if (TryCheatDeath(hc))
                 {
@@ -578,17 +578,17 @@ namespace BondrewdMod
             if (!NetworkServer.active || umbraMaster == null || duration <= 0.05f)
                 return;
 
-            CharacterBody ub = umbraMaster.GetBody();
-            if (ub == null || ub.healthComponent == null || !ub.healthComponent.alive)
+            CharacterBody umbraBody = umbraMaster.GetBody();
+            if (umbraBody == null || umbraBody.healthComponent == null || !umbraBody.healthComponent.alive)
                 return;
 
             if (BondrewdBuffs.BlessedForm != null)
-                ub.AddTimedBuff(BondrewdBuffs.BlessedForm, duration);
+                umbraBody.AddTimedBuff(BondrewdBuffs.BlessedForm, duration);
 
-            ub.healthComponent.HealFraction(0.25f, default);
-            ub.AddTimedBuff(RoR2.RoR2Content.Buffs.TeamWarCry, duration);
-            ub.AddTimedBuff(RoR2.RoR2Content.Buffs.FullCrit, duration);
-            ub.MarkAllStatsDirty();
+            umbraBody.healthComponent.HealFraction(0.25f, default);
+            umbraBody.AddTimedBuff(RoR2.RoR2Content.Buffs.TeamWarCry, duration);
+            umbraBody.AddTimedBuff(RoR2.RoR2Content.Buffs.FullCrit, duration);
+            umbraBody.MarkAllStatsDirty();
         }
 
         public void ActivateZoaholic(Vector3 anchorPosition, float duration = 30.0f)

@@ -159,9 +159,9 @@ namespace BondrewdMod
             // Umbra and glow are recomputed from the stored variants on every poll, including the
             // baseline one, so a saved special choice shows its prop at once without a reaction.
             // If the special slot could not be resolved, neither prop is ever wanted.
-            uint specialV = _lastVariants[(int)Slot.Special];
-            _umbraWanted = _slotIndices[(int)Slot.Special] >= 0 && specialV == 0u;
-            _prushkaWanted = _slotIndices[(int)Slot.Special] >= 0 && specialV == 1u;
+            uint specialVariant = _lastVariants[(int)Slot.Special];
+            _umbraWanted = _slotIndices[(int)Slot.Special] >= 0 && specialVariant == 0u;
+            _prushkaWanted = _slotIndices[(int)Slot.Special] >= 0 && specialVariant == 1u;
             _initialized = true;
         }
 
@@ -187,16 +187,16 @@ namespace BondrewdMod
             }
             Transform model = _sync.ModelRoot != null ? _sync.ModelRoot : transform;
             // 1 = Crimson, 2 = Blessed, 0 = Base.
-            Color sc = skinIndex == 1u
+            Color skinCol = skinIndex == 1u
                 ? Crimson
                 : (skinIndex == 2u ? Gold : Violet);
             // hold the blessing long enough to read
             _sync.SetPose(BondrewdPose.Blessing, 1.35f, 0);
             _sync.FlareHorns(1.5f);
             _sync.FlashVisor();
-            BondrewdVfx.SpawnVisorFlash(_sync.ChestTransform, sc, 4.5f, 0.45f);
+            BondrewdVfx.SpawnVisorFlash(_sync.ChestTransform, skinCol, 4.5f, 0.45f);
             // a punctuation arc low on the model
-            BondrewdVfx.SpawnSlashArcVfx(model.position + model.up * 0.45f, model.up, model.forward, 2.2f, sc);
+            BondrewdVfx.SpawnSlashArcVfx(model.position + model.up * 0.45f, model.up, model.forward, 2.2f, skinCol);
             if (_umbraSilhouette != null)
             {
                 // a new self needs a new facing
@@ -275,11 +275,11 @@ namespace BondrewdMod
                         _sync.SetPose(BondrewdPose.FarCaress, 0.7f, 0);
                         // Tilts fwd 0.35 toward each side, about 19° left and right once
                         // normalised.
-                        Vector3 cenL = (fwd + right * 0.35f).normalized;
-                        Vector3 cenR = (fwd - right * 0.35f).normalized;
-                        BondrewdVfx.SpawnTendrilStrand(handNow, handNow + cenL * 6f,
+                        Vector3 tiltRight = (fwd + right * 0.35f).normalized;
+                        Vector3 tiltLeft = (fwd - right * 0.35f).normalized;
+                        BondrewdVfx.SpawnTendrilStrand(handNow, handNow + tiltRight * 6f,
                                                        Abyss, skinCol, 0.2f, 0.5f, 0.35f, 0f);
-                        BondrewdVfx.SpawnTendrilStrand(handNow, handNow + cenR * 6f,
+                        BondrewdVfx.SpawnTendrilStrand(handNow, handNow + tiltLeft * 6f,
                                                        Abyss, new Color(0.45f, 0.85f, 1f, 0.85f),
                                                        0.12f, 0.5f, 0.38f, 2.2f);
                     }
@@ -407,9 +407,9 @@ namespace BondrewdMod
                                     + t.right * (Mathf.Cos(angle) * radius)
                                     + t.forward * (Mathf.Sin(angle) * radius)
                                     + t.up * 0.12f;
-                    Color mc = GetSkinColor();
+                    Color moteColor = GetSkinColor();
                     BondrewdVfx.SpawnTendrilStrand(start, start + t.up * 0.75f,
-                                                   mc, new Color(1f, 1f, 1f, 0.1f),
+                                                   moteColor, new Color(1f, 1f, 1f, 0.1f),
                                                    0.025f, 0.7f, 0.03f, angle);
                 }
             }
@@ -424,17 +424,17 @@ namespace BondrewdMod
                 // At 1.6 per second, a full rise or fall takes 0.625 s. SmoothStep then eases both
                 // ends.
                 _umbraBlend = Mathf.MoveTowards(_umbraBlend, _umbraWanted ? 1f : 0f, dt * 1.6f);
-                float e = Mathf.SmoothStep(0f, 1f, _umbraBlend);
+                float easedBlend = Mathf.SmoothStep(0f, 1f, _umbraBlend);
                 Transform model = _sync.ModelRoot;
                 if (model != null)
                 {
                     // rises into place behind the model and bobs gently
-                    float fy = Mathf.Sin(Time.time * 1.9f) * 0.055f;
+                    float bob = Mathf.Sin(Time.time * 1.9f) * 0.055f;
                     // Offset from the captured base: 0.95 to the model's left and 1.15 behind it.
-                    // Height goes from -2.4 at e = 0 to 0 at e = 1, plus a bob of ±0.055.
+                    // Height goes from -2.4 at easedBlend 0 to 0 at 1, plus a bob of ±0.055.
                     Vector3 lift = model.right * -0.95f
                                    + model.forward * -1.15f
-                                   + model.up * (Mathf.Lerp(-2.4f, 0f, e) + fy);
+                                   + model.up * (Mathf.Lerp(-2.4f, 0f, easedBlend) + bob);
                     _umbraSilhouette.transform.position = _umbraBasePos + lift;
                 }
                 if (_umbraMpb != null)
@@ -443,12 +443,12 @@ namespace BondrewdMod
                     float pulse = 0.8f + 0.20f * Mathf.Sin(Time.time * 2.2f);
                     // This darker tint set is separate from the Gold/Violet/Crimson display
                     // colours.
-                    Color skinCol = _sync.IsCrimsonSkin
+                    Color umbraTint = _sync.IsCrimsonSkin
                         ? new Color(0.9f, 0.10f, 0.20f)
                         : (_sync.IsBlessedSkin ? new Color(0.95f, 0.72f, 0.22f) : new Color(0.45f, 0.18f, 0.95f));
                     // Emission runs from 0.4× the tint when hidden to about 1.35× at full blend
                     // and peak pulse.
-                    Color emit = skinCol * (0.4f + 0.95f * e * pulse);
+                    Color emit = umbraTint * (0.4f + 0.95f * easedBlend * pulse);
                     foreach (Renderer r in _umbraRenderers)
                     {
                         if (r == null)
@@ -464,8 +464,8 @@ namespace BondrewdMod
                     }
                     if (_umbraVisorLight != null)
                     {
-                        _umbraVisorLight.color = skinCol;
-                        _umbraVisorLight.intensity = 1.6f * e * pulse;
+                        _umbraVisorLight.color = umbraTint;
+                        _umbraVisorLight.intensity = 1.6f * easedBlend * pulse;
                     }
                 }
                 // The silhouette is removed only after a full fade-out. If the umbra is wanted
@@ -620,7 +620,7 @@ namespace BondrewdMod
             // Alpha pulse factor between 0.3 and 1.0.
             float pulse = 0.65f + 0.35f * Mathf.Sin(t * 2.1f);
             // during an animation the circle widens (a channeling tell)
-            float intensify = _sync != null && _sync.HasActivePose ? 1.25f : 1f;
+            float radiusScale = _sync != null && _sync.HasActivePose ? 1.25f : 1f;
             if (_sigilOuter != null)
             {
                 Color c = new Color(skinCol.r, skinCol.g, skinCol.b, 0.48f * pulse);
@@ -628,7 +628,7 @@ namespace BondrewdMod
                 _sigilOuter.endColor = c;
                 // The outer ring turns at +0.35 rad/s and the inner at -0.65 rad/s, so the two
                 // counter-rotate.
-                WriteRingPoints(_sigilOuter, center, root.right, root.forward, 0.88f * intensify, t * 0.35f);
+                WriteRingPoints(_sigilOuter, center, root.right, root.forward, 0.88f * radiusScale, t * 0.35f);
             }
             if (_sigilInner != null)
             {
@@ -640,7 +640,7 @@ namespace BondrewdMod
                 _sigilInner.startColor = c2;
                 _sigilInner.endColor = c2;
                 WriteRingPoints(_sigilInner, center + root.up * 0.01f, root.right, root.forward,
-                                0.6f * intensify, -t * 0.65f);
+                                0.6f * radiusScale, -t * 0.65f);
             }
         }
 
@@ -671,16 +671,16 @@ namespace BondrewdMod
                     _palmLight.type = LightType.Point;
                     _palmLight.range = 2.4f;
                 }
-                Vector3 pc = _sync.RightPalmTransform.position + root.up * 0.22f + root.forward * 0.08f;
+                Vector3 palmCenter = _sync.RightPalmTransform.position + root.up * 0.22f + root.forward * 0.08f;
                 float t = Time.time;
-                _palmLight.transform.position = pc;
+                _palmLight.transform.position = palmCenter;
                 _palmLight.color = skinCol;
                 _palmLight.intensity = 2.2f + 0.4f * Mathf.Sin(t * 7f);
                 if (_palmRuneOuter != null)
                 {
                     _palmRuneOuter.enabled = true;
                     _palmRuneOuter.startColor = _palmRuneOuter.endColor = skinCol;
-                    WriteRingPoints(_palmRuneOuter, pc, root.right, root.forward, 0.18f, t * 2.4f);
+                    WriteRingPoints(_palmRuneOuter, palmCenter, root.right, root.forward, 0.18f, t * 2.4f);
                 }
                 if (_palmRuneInner != null)
                 {
@@ -689,7 +689,7 @@ namespace BondrewdMod
                     _palmRuneInner.startColor = _palmRuneInner.endColor = inner;
                     // The outer palm ring lies flat (right/forward plane), while this one stands
                     // upright (right/up plane).
-                    WriteRingPoints(_palmRuneInner, pc, root.right, root.up, 0.12f, -t * 3.1f);
+                    WriteRingPoints(_palmRuneInner, palmCenter, root.right, root.up, 0.12f, -t * 3.1f);
                 }
             }
             else

@@ -84,8 +84,8 @@ namespace BondrewdMod
             // SendToAll. The host therefore hears the call through OnClientReceiveVoice, and
             // returning afterwards keeps it from playing twice. A peer without an active server
             // plays the call only locally.
-            bool hasRemoteClients = NetworkServer.active && NetworkClient.allClients.Count > 0;
-            if (hasRemoteClients)
+            bool hasClients = NetworkServer.active && NetworkClient.allClients.Count > 0;
+            if (hasClients)
             {
                 // A source without a NetworkIdentity is sent as Invalid, and receivers then play
                 // the call with no source object.

@@ -99,7 +99,7 @@ namespace BondrewdMod
             // Keys must match the token names the character's content refers to. The text uses the
             // game's rich-text style tags, and \r\n pairs separate paragraphs inside the cSub
             // block.
-            var r = new System.Collections.Generic.Dictionary<string, string>
+            var tokens = new System.Collections.Generic.Dictionary<string, string>
             {
                 ["BONDREWD_NAME"] = PluginName,
                 ["BONDREWD_SUBTITLE"] = "Lord of Dawn",
@@ -200,7 +200,7 @@ namespace BondrewdMod
             };
 
             // Each call writes every token again, so running this repeatedly keeps the same text.
-            foreach (var kv in r)
+            foreach (var kv in tokens)
                 language.SetStringByToken(kv.Key, kv.Value);
         }
     }

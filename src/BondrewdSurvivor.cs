@@ -381,9 +381,9 @@ namespace BondrewdMod
             var baseAi = UmbraMasterPrefab.GetComponent<BaseAI>();
             if (baseAi != null)
             {
-                var field = typeof(BaseAI).GetProperty("skillDrivers",
+                var skillDriversProperty = typeof(BaseAI).GetProperty("skillDrivers",
                     BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                field?.SetValue(baseAi, UmbraMasterPrefab.GetComponents<AISkillDriver>());
+                skillDriversProperty?.SetValue(baseAi, UmbraMasterPrefab.GetComponents<AISkillDriver>());
             }
 
             if (UmbraMasterPrefab.GetComponent<BondrewdUmbraForager>() == null)

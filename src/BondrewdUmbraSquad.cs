@@ -565,10 +565,10 @@ namespace BondrewdMod
             float baseDur = BondrewdSynergies.GetZoaholicDuration(ownerBody, duration);
             // Each special stock beyond the first raises the cap by one; maxStock 3 gives 5 + 2 =
             // 7.
-            int secondaryExtra = ownerBody.skillLocator?.special != null
+            int extraSpecialStocks = ownerBody.skillLocator?.special != null
                 ? Mathf.Max(0, ownerBody.skillLocator.special.maxStock - 1)
                 : 0;
-            int maxSummoned = BaseMaxSummonedUmbras + secondaryExtra;
+            int maxSummoned = BaseMaxSummonedUmbras + extraSpecialStocks;
             RemoveDestroyedMasters(_umbras);
 
             // Entries are appended on spawn, so index 0 is the oldest hand and is evicted first
@@ -584,12 +584,12 @@ namespace BondrewdMod
             // and 1.75. Slots 3 and 4 sit at ±2.2 and 2.0.
             int slotIndex = _umbras.Count;
             float side = slotIndex % 2 == 1 ? 1f : -1f;
-            float offset = (slotIndex + 1) / 2 * 1.10f;
-            Vector3 right = ownerBody.transform.right * (side * offset);
+            float sideDistance = (slotIndex + 1) / 2 * 1.10f;
+            Vector3 sideOffset = ownerBody.transform.right * (side * sideDistance);
             float fwd = 1.5f + (slotIndex + 1) / 2 * 0.25f;
             Vector3 rawPos = anchorPosition
                 + ownerBody.transform.forward * fwd
-                + right;
+                + sideOffset;
             Vector3 spawnPos = BondrewdController.FindSafePosition(rawPos, ownerBody, rawPos);
 
             CharacterMaster newMaster = SummonUmbraMaster(ownerBody, spawnPos);
@@ -710,10 +710,10 @@ namespace BondrewdMod
                 "doesn-t-sound-so-bad-does-it.mp3",
                 "voice_commotion.mp3");
 
-            string who = GetPlayerDisplayName(deadPcmc);
-            string host = GetPlayerDisplayName(_ownerMaster?.playerCharacterMasterController);
+            string revivedName = GetPlayerDisplayName(deadPcmc);
+            string ownerName = GetPlayerDisplayName(_ownerMaster?.playerCharacterMasterController);
             BondrewdController.BroadcastServerChat(
-                $"<color=#B366FF>Zoaholic:</color> {who}'s consciousness respawned into {host}'s Umbra vessel!");
+                $"<color=#B366FF>Zoaholic:</color> {revivedName}'s consciousness respawned into {ownerName}'s Umbra vessel!");
             return true;
         }
 
@@ -1007,7 +1007,7 @@ namespace BondrewdMod
         public bool TryConsumeNearestForTransfer(Vector3 originPos, out Vector3 transferPos)
         {
             int nearestIdx = -1;
-            float nearestDist = float.PositiveInfinity;
+            float nearestDistSq = float.PositiveInfinity;
             transferPos = Vector3.zero;
 
             for (int i = 0; i < _umbras.Count; i++)
@@ -1017,10 +1017,10 @@ namespace BondrewdMod
                     continue;
                 // Squared distance is enough for the comparison. Only summoned hands can be
                 // consumed, and the nearest living one is destroyed.
-                float dist = (body.footPosition - originPos).sqrMagnitude;
-                if (dist < nearestDist)
+                float distSq = (body.footPosition - originPos).sqrMagnitude;
+                if (distSq < nearestDistSq)
                 {
-                    nearestDist = dist;
+                    nearestDistSq = distSq;
                     nearestIdx = i;
                     transferPos = body.footPosition;
                 }
