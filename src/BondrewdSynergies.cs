@@ -248,10 +248,10 @@ namespace BondrewdMod
         public static int GetGangwayExtraBeams(CharacterBody body)
         {
             // BounceNearby counts double, and the total is capped at 10 extra beams.
-            int rateBonus = Count(body, RoR2Content.Items.SecondarySkillMagazine)
+            int extraBeams = Count(body, RoR2Content.Items.SecondarySkillMagazine)
                             + Count(body, DLC1Content.Items.ChainLightningVoid)
                             + Count(body, RoR2Content.Items.BounceNearby) * 2;
-            return Mathf.Min(10, rateBonus);
+            return Mathf.Min(10, extraBeams);
         }
 
         public static float GetGangwaySearchRadius(CharacterBody body)

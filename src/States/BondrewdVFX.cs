@@ -174,10 +174,10 @@ namespace BondrewdMod.States
             var defs = new NetworkSoundEventDef[NetworkSoundEventNames.Length];
             for (int i = 0; i < NetworkSoundEventNames.Length; i++)
             {
-                string event_ = NetworkSoundEventNames[i];
+                string eventName = NetworkSoundEventNames[i];
                 var def = ScriptableObject.CreateInstance<NetworkSoundEventDef>();
-                def.name = "nseBondrewd_" + event_;
-                def.eventName = event_;
+                def.name = "nseBondrewd_" + eventName;
+                def.eventName = eventName;
                 defs[i] = def;
             }
             contentPack.networkSoundEventDefs.Add(defs);
@@ -300,16 +300,16 @@ namespace BondrewdMod.States
                 {
                     var m = mats[i];
                     if (m == null) continue;
-                    if (!cache.TryGetValue(m, out var nm))
+                    if (!cache.TryGetValue(m, out var recoloured))
                     {
-                        nm = RecolourLightMaterial(m, ramp);
-                        cache[m] = nm;
+                        recoloured = RecolourLightMaterial(m, ramp);
+                        cache[m] = recoloured;
                     }
                     // Unchanged (distortion) materials are left in place, and sharedMaterials is
                     // only reassigned when something was swapped.
-                    if (nm != m)
+                    if (recoloured != m)
                     {
-                        mats[i] = nm;
+                        mats[i] = recoloured;
                         changed = true;
                     }
                 }
@@ -356,9 +356,9 @@ namespace BondrewdMod.States
                 // The brightest channel is used as intensity, never below 1. Example: a tint of
                 // (2, 0.5, 0.2, 0.8) gives 2, so a remapped material gets (2, 2, 2, 0.8) and one
                 // without a remap gets SparagmosHalo × 2 = (2, 1.64, 0.84, 0.8).
-                float ints = Mathf.Max(1f, tint.maxColorComponent);
+                float intensity = Mathf.Max(1f, tint.maxColorComponent);
                 Color c = remapped ? Color.white : SparagmosHalo;  // remap supplies the chromaticity
-                m.SetColor("_TintColor", new Color(c.r * ints, c.g * ints, c.b * ints, tint.a));
+                m.SetColor("_TintColor", new Color(c.r * intensity, c.g * intensity, c.b * intensity, tint.a));
             }
             else if (!remapped && m.HasProperty("_Color"))
             {
@@ -471,13 +471,13 @@ namespace BondrewdMod.States
                 // with Shader.Find as the last attempt.
                 if (_beamMat == null)
                 {
-                    Shader a = LoadShader("RoR2/Base/Shaders/ParticleSimpleAlpha_switch.shader")
+                    Shader shader = LoadShader("RoR2/Base/Shaders/ParticleSimpleAlpha_switch.shader")
                         ?? LoadShader("RoR2/Base/Shaders/StandardSimple_Unlit_switch.shader")
                         ?? LoadShader("RoR2/Base/Shaders/HGStandard.shader");
-                    if (a == null) a = Shader.Find("Hopoo Games/Deferred/Standard");
-                    if (a != null)
+                    if (shader == null) shader = Shader.Find("Hopoo Games/Deferred/Standard");
+                    if (shader != null)
                     {
-                        _beamMat = new Material(a);
+                        _beamMat = new Material(shader);
                         _beamMat.color = Color.white;
                         if (_beamMat.HasProperty("_MainTex"))
                             _beamMat.SetTexture("_MainTex", Texture2D.whiteTexture);
@@ -554,8 +554,8 @@ namespace BondrewdMod.States
             for (int i = -1; i <= 1; i++)
             {
                 var arc = new GameObject("BondrewdSlashArc").AddComponent<TemporaryArcBehaviour>();
-                Quaternion tweak = Quaternion.AngleAxis(i * 22f, forward);
-                arc.Initialize(origin, tweak * forward, tweak * up, radius, color, 0.26f, i);
+                Quaternion roll = Quaternion.AngleAxis(i * 22f, forward);
+                arc.Initialize(origin, roll * forward, roll * up, radius, color, 0.26f, i);
             }
         }
 

@@ -100,10 +100,10 @@ namespace BondrewdMod.States
                 // Speed eases from 3.3 to 2.2 times move speed over the dash. At move speed 7 with
                 // scale 1 that is 23.1 falling to 15.4.
                 float t = Mathf.Clamp01(fixedAge / Duration);
-                float speed = Mathf.Lerp(3.3f, 2.2f, t) * _dashSpeedScale;
+                float speedMultiplier = Mathf.Lerp(3.3f, 2.2f, t) * _dashSpeedScale;
                 // The vertical lift is forced only for the first 0.08 s, then gravity takes over.
                 float vertical = fixedAge < 0.08f ? _verticalBoost : characterMotor.velocity.y;
-                characterMotor.velocity = new Vector3(_dashDir.x * (moveSpeedStat * speed), vertical, _dashDir.z * (moveSpeedStat * speed));
+                characterMotor.velocity = new Vector3(_dashDir.x * (moveSpeedStat * speedMultiplier), vertical, _dashDir.z * (moveSpeedStat * speedMultiplier));
             }
 
             if (fixedAge >= Duration && isAuthority)

@@ -103,7 +103,7 @@ namespace BondrewdMod.States
                 // Chains run off the impact point whether the main tendril hit an enemy or a wall.
                 if (isAuthority && chainTargets > 0)
                 {
-                    ChainOverdriveTendrils(hit.point, chestPoint, firstHc, chainTargets);
+                    ChainTendrils(hit.point, chestPoint, firstHc, chainTargets);
                 }
 
                 if (pullTargetEnemy)
@@ -126,9 +126,9 @@ namespace BondrewdMod.States
                 characterMotor?.Motor?.ForceUnground(0.1f);
                 // On a miss, the aim is flattened with a small fixed lift before normalizing, so
                 // the dash stays mostly horizontal for 0.25 s.
-                Vector3 wideSawDir = new Vector3(aimRay.direction.x, 0.15f, aimRay.direction.z).normalized;
+                Vector3 missDashDir = new Vector3(aimRay.direction.x, 0.15f, aimRay.direction.z).normalized;
                 _pullDuration = 0.25f;
-                _pullVelocity = wideSawDir * Mathf.Max(24f, moveSpeedStat * 3f) * pullSpeedMult;
+                _pullVelocity = missDashDir * Mathf.Max(24f, moveSpeedStat * 3f) * pullSpeedMult;
 
                 var mainTendrilEmpty = new Color(0.06f, 0.03f, 0.12f, 0.95f);
                 var mainHaloEmpty = new Color(0.65f, 0.25f, 1f, 0.8f);
@@ -146,7 +146,7 @@ namespace BondrewdMod.States
         /// Branches tendrils from the anchor to up to maxChains extra enemies within 22 units. The
         /// first target is excluded so it is not hit twice.
         /// </summary>
-        private void ChainOverdriveTendrils(Vector3 anchorPoint, Vector3 originPos, HealthComponent excludeHc, int maxChains)
+        private void ChainTendrils(Vector3 anchorPoint, Vector3 originPos, HealthComponent excludeHc, int maxChains)
         {
             var search = new SphereSearch
             {

@@ -132,14 +132,14 @@ namespace BondrewdMod.States
                 };
             }
 
-            if (Physics.Raycast(aimRay.origin, aimRay.direction, out var worldHit, maxDistance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aimRay.origin, aimRay.direction, out var hit, maxDistance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
             {
                 // Any HurtBox hit counts as locked, with no team check here.
-                var bodyHurtBox = worldHit.collider.GetComponent<HurtBox>();
+                var bodyHurtBox = hit.collider.GetComponent<HurtBox>();
                 return new PrimaryAimResult
                 {
-                    Point = worldHit.point,
-                    Normal = worldHit.normal,
+                    Point = hit.point,
+                    Normal = hit.normal,
                     HasLockedEnemy = bodyHurtBox != null,
                     HitWorld = bodyHurtBox == null,
                     LockedBodyObject = (bodyHurtBox != null && bodyHurtBox.healthComponent != null) ? bodyHurtBox.healthComponent.gameObject : null
@@ -204,13 +204,13 @@ namespace BondrewdMod.States
             // repeat hit comes from a new angle.
             if (currentStep > 0 && isSameTargetRepeat)
             {
-                Vector3 bounceAnchorTrace = FindVariedBounceAnchor(_currentPos, targetPos, currentStep);
-                SpawnGangwaySegment(_currentPos, bounceAnchorTrace, 0.19f, 0.24f);
+                Vector3 bounceAnchor = FindVariedBounceAnchor(_currentPos, targetPos, currentStep);
+                SpawnGangwaySegment(_currentPos, bounceAnchor, 0.19f, 0.24f);
                 if (BondrewdVfx.VoidImpact != null)
                 {
-                    EffectManager.SpawnEffect(BondrewdVfx.VoidImpact, new EffectData { origin = bounceAnchorTrace, scale = 0.9f }, true);
+                    EffectManager.SpawnEffect(BondrewdVfx.VoidImpact, new EffectData { origin = bounceAnchor, scale = 0.9f }, true);
                 }
-                shootFrom = bounceAnchorTrace;
+                shootFrom = bounceAnchor;
             }
 
             Vector3 dirVec = targetPos - shootFrom;
@@ -353,8 +353,8 @@ namespace BondrewdMod.States
 
             // If no wall is within 45 units in any tried direction, a point 9 units from the
             // target is used instead.
-            float outerYaw = (seed * 137.5f % 360f);
-            Quaternion fallbackRot = Quaternion.Euler(-25f, outerYaw, 0f);
+            float fallbackYaw = (seed * 137.5f % 360f);
+            Quaternion fallbackRot = Quaternion.Euler(-25f, fallbackYaw, 0f);
             Vector3 fallbackDir = (fallbackRot * Vector3.forward).normalized;
             return targetPos + fallbackDir * 9f;
         }

@@ -73,15 +73,15 @@ namespace BondrewdMod.States
             int n = _lr.positionCount;
             for (int i = 0; i < n; i++)
             {
-                // Dividing by n - 1 needs at least two points. With 16 points, f1 steps by 1/15
+                // Dividing by n - 1 needs at least two points. With 16 points, along steps by 1/15
                 // from 0 to 1.
-                float f1 = (float)i / (n - 1);
-                // sin(f1·π) is zero at both ends, which keeps the endpoints fixed on _start and
+                float along = (float)i / (n - 1);
+                // sin(along·π) is zero at both ends, which keeps the endpoints fixed on _start and
                 // _end. The wobble also shrinks to half by the end of the lifetime.
-                float taper = Mathf.Sin(f1 * Mathf.PI) * (1f - t * 0.5f);
-                float wave1 = Mathf.Sin(f1 * 9f + Time.time * 18f + _phase) * _amp * taper;
-                float wave2 = Mathf.Cos(f1 * 7f - Time.time * 14f + _phase) * (_amp * 0.5f) * taper;
-                Vector3 pos = Vector3.Lerp(_start, _end, f1) + perp * wave1 + perp2 * wave2;
+                float taper = Mathf.Sin(along * Mathf.PI) * (1f - t * 0.5f);
+                float wave1 = Mathf.Sin(along * 9f + Time.time * 18f + _phase) * _amp * taper;
+                float wave2 = Mathf.Cos(along * 7f - Time.time * 14f + _phase) * (_amp * 0.5f) * taper;
+                Vector3 pos = Vector3.Lerp(_start, _end, along) + perp * wave1 + perp2 * wave2;
                 _lr.SetPosition(i, pos);
             }
         }

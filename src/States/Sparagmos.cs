@@ -118,21 +118,21 @@ namespace BondrewdMod.States
                 rayDistance, out Vector3 earlyImpact);
             // An impact needs either an enemy or a wall within range. A shot into open air gets no
             // burst and no blast.
-            bool impactH = enemyBefore != null || rayHit;
+            bool hasImpact = enemyBefore != null || rayHit;
             Vector3 beamEnd = enemyBefore != null ? earlyImpact : rayEnd;
             BondrewdVfx.SpawnSparagmosBeam(origin, rayEnd, _blessed);
 
             if (enemyBefore != null)
             {
                 // Counts as zero stacks when the buff is not registered.
-                int unrv = BondrewdBuffs.Unraveled != null
+                int unravelStacks = BondrewdBuffs.Unraveled != null
                     ? enemyBefore.GetBuffCount(BondrewdBuffs.Unraveled) : 0;
                 // Integer division. With 7 stacks and blessed, 2 + 2 + 1 gives 5 threads.
-                int threads = 2 + unrv / 3 + (_blessed ? 1 : 0);
+                int threads = 2 + unravelStacks / 3 + (_blessed ? 1 : 0);
                 BondrewdVfx.SpawnUnravelThreads(earlyImpact, dir, threads);
             }
 
-            if (_blessed && impactH) BondrewdVfx.SpawnSparagmosBurst(beamEnd);
+            if (_blessed && hasImpact) BondrewdVfx.SpawnSparagmosBurst(beamEnd);
 
             // Damage comes only from the authority. Other instances stop after the visuals.
             if (!isAuthority) return;
@@ -166,7 +166,7 @@ namespace BondrewdMod.States
             beam.Fire();
 
             // Blessed detonation: short blast at the impact point.
-            if (_blessed && impactH)
+            if (_blessed && hasImpact)
             {
                 new BlastAttack
                 {
@@ -196,24 +196,24 @@ namespace BondrewdMod.States
             float maxDistance, out Vector3 point)
         {
             point = default;
-            int hits = Physics.RaycastNonAlloc(origin, dir, HitBuffer, maxDistance,
+            int hitCount = Physics.RaycastNonAlloc(origin, dir, HitBuffer, maxDistance,
                 LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
             TeamIndex team = GetTeam();
             float closest = float.MaxValue;
             CharacterBody target = null;
-            for (int i = 0; i < hits; i++)
+            for (int i = 0; i < hitCount; i++)
             {
                 RaycastHit hit = HitBuffer[i];
                 // RaycastNonAlloc results are unordered, so the nearest hit is tracked by hand.
                 // Zero-distance hits are skipped.
                 if (hit.distance <= 0f || hit.distance >= closest) continue;
                 HurtBox hb = hit.collider != null ? hit.collider.GetComponent<HurtBox>() : null;
-                HealthComponent h = hb != null ? hb.healthComponent : null;
-                if (h == null || !h.alive || h.body == null || h.gameObject == gameObject) continue;
+                HealthComponent hc = hb != null ? hb.healthComponent : null;
+                if (hc == null || !hc.alive || hc.body == null || hc.gameObject == gameObject) continue;
                 // Bodies without a team component count as enemies.
-                if (h.body.teamComponent != null && h.body.teamComponent.teamIndex == team) continue;
+                if (hc.body.teamComponent != null && hc.body.teamComponent.teamIndex == team) continue;
                 closest = hit.distance;
-                target = h.body;
+                target = hc.body;
                 point = hit.point;
             }
             return target;

@@ -31,11 +31,11 @@ namespace BondrewdMod.States
                 BondrewdAudio.PlayCombatQuip(gameObject, 0.78f, new[] { "voice_regret_arm.mp3", "voice_keen_insight.mp3", "very-interesting-child.mp3" });
             }
 
-            var bsTw = GetModelTransform()?.GetComponentInChildren<BondrewdBoneSync>();
-            bsTw?.SetPose(BondrewdPose.ThirdWorks, Mathf.Max(0.42f, _duration));
+            var sync = GetModelTransform()?.GetComponentInChildren<BondrewdBoneSync>();
+            sync?.SetPose(BondrewdPose.ThirdWorks, Mathf.Max(0.42f, _duration));
 
             float bonusRadius = BondrewdSynergies.GetThirdWorksBonusRadius(characterBody);
-            float pullRadius = (blessed ? 9.5f : 7f) + bonusRadius;
+            float slashRadius = (blessed ? 9.5f : 7f) + bonusRadius;
             // The center follows the full aim direction, vertical part included, 3.2 or 3.8 units
             // out.
             Vector3 hitCenter = transform.position + aimRay.direction * (blessed ? 3.8f : 3.2f);
@@ -52,7 +52,7 @@ namespace BondrewdMod.States
                 if (blessed)
                 {
                     // The pull is sent before the blast, and only when blessed.
-                    PullEnemiesTowardPoint(hitCenter, pullRadius);
+                    PullEnemiesTowardPoint(hitCenter, slashRadius);
                 }
 
                 new BlastAttack
@@ -61,7 +61,7 @@ namespace BondrewdMod.States
                     inflictor = gameObject,
                     teamIndex = GetTeam(),
                     position = hitCenter,
-                    radius = pullRadius,
+                    radius = slashRadius,
                     falloffModel = BlastAttack.FalloffModel.None,
                     baseDamage = (blessed ? 4.6f : 3.8f) * damageStat,
                     baseForce = blessed ? 350f : 1400f,
@@ -90,9 +90,9 @@ namespace BondrewdMod.States
             var pulled = new HashSet<HealthComponent>();
             foreach (var hurtBox in search.GetHurtBoxes())
             {
-                var healthComponent = hurtBox != null ? hurtBox.healthComponent : null;
-                if (healthComponent == null || !healthComponent.alive || !pulled.Add(healthComponent)) continue;
-                var body = healthComponent.body;
+                var targetHc = hurtBox != null ? hurtBox.healthComponent : null;
+                if (targetHc == null || !targetHc.alive || !pulled.Add(targetHc)) continue;
+                var body = targetHc.body;
                 // Bosses and bodies without a character motor are never pulled.
                 if (body == null || body.isBoss || body.characterMotor == null) continue;
 
