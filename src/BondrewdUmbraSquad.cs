@@ -231,7 +231,7 @@ namespace BondrewdMod
                     // Six slots about 60° apart (1.05 rad each) at radius 2.4. The seventh warped
                     // hand reuses slot 0. ringIdx is shared, so converted hands continue the ring
                     // after the summoned ones.
-                    float angle = (float)(ringIdx++ % 6) * 1.05f;
+                    float angle = (ringIdx++ % 6) * 1.05f;
                     Vector3 off = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 2.4f;
                     Vector3 target = BondrewdController.FindSafePosition(
                         ownerBody.footPosition + off, body, ownerBody.footPosition);
